@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using Dalrarel.Access;
+using Kodomo.Access;
 
 namespace AllaLia.UI
 {

@@ -249,8 +249,8 @@ namespace AllaLia.UI
             ErrorRecepcionRed = null;
         }
 
-        internal async System.Threading.Tasks.Task<Dalrarel.Access.BranchStock.StockSearchReply> BuscarStockSucursales(
-            Dalrarel.Access.BranchStock.StockQuery query, CancellationToken cancellation)
+        internal async System.Threading.Tasks.Task<Kodomo.Access.BranchStock.StockSearchReply> BuscarStockSucursales(
+            Kodomo.Access.BranchStock.StockQuery query, CancellationToken cancellation)
         {
             // The user and session revision are captured before the network call and checked again
             // after it, so a reply is returned only to the same session with permission still
@@ -286,7 +286,7 @@ namespace AllaLia.UI
             Traspasos = new AllaLia.Services.TransferService(Factory,
                 new AllaLia.Services.TransferClient(null, "https://servicios-pos.example/lavado-local-traspasos/api/v1/"),
                 () => { var n = Nube.State(); return n?.Branch == null ? null : new AllaLia.Services.TransferConnection
-                    { DeviceToken = n.DeviceToken, Context = new Dalrarel.Access.Transfers.TransferContext
+                    { DeviceToken = n.DeviceToken, Context = new Kodomo.Access.Transfers.TransferContext
                     { AccountId = n.AccountId, BusinessId = n.Branch.BusinessId, BusinessName = n.Branch.Business,
                       BranchId = n.Branch.Id, BranchName = n.Branch.Name, DatabaseId = n.Branch.DatabaseId,
                       DeviceId = n.DeviceId, Generation = n.Branch.Generation } }; }, Nube.IsPrimary, Session);

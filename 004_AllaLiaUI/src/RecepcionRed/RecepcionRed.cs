@@ -1,5 +1,4 @@
 using AllaLia.Core;
-using AllaLia.Data.Recepcion;
 using AllaLia.Printing;
 using AllaLia.Services;
 using AllaLia.UI.Forms;
