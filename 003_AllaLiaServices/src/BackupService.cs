@@ -10,11 +10,11 @@ namespace AllaLia.Services
 {
     /// <summary>
     /// Respaldos de la base SQLite con la API de respaldo de SQLite, que da una copia consistente
-    /// aunque la base esté en modo WAL y en uso. Los archivos se llaman allalia_yyyyMMdd_HHmmss.db.
+    /// aunque la base esté en modo WAL y en uso. Los archivos se llaman allalia_yyyyMMdd_HHmmss_fff.db.
     /// </summary>
     public class BackupService
     {
-        private static readonly Regex NombrePropio = new Regex(@"^allalia_\d{8}_\d{6}\.db$", RegexOptions.IgnoreCase);
+        private static readonly Regex NombrePropio = new Regex(@"^allalia_\d{8}_\d{6}_\d{3}\.db$", RegexOptions.IgnoreCase);
         private readonly string _databasePath;
         public BackupService(string databasePath) { _databasePath = databasePath; }
 
@@ -42,7 +42,7 @@ namespace AllaLia.Services
             if (string.IsNullOrWhiteSpace(carpeta)) throw new ArgumentException("Elige la carpeta de respaldos.");
             if (!File.Exists(_databasePath)) throw new InvalidOperationException("No se encontró la base de datos para respaldar.");
             Directory.CreateDirectory(carpeta);
-            string ruta = Path.Combine(carpeta, "allalia_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".db");
+            string ruta = Path.Combine(carpeta, "allalia_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture) + ".db");
             // Written under a temporary name and renamed only after the check, so a failed backup
             // never looks like a good one.
             string temporal = ruta + ".tmp";

@@ -18,7 +18,9 @@ namespace Kodomo.Access.BranchStock
     {
         public string BranchName { get; set; }
         public string Code { get; set; }
+        public string Barcode { get; set; }
         public string Name { get; set; }
+        public string Unit { get; set; }
         public decimal Quantity { get; set; }
     }
 }

@@ -28,10 +28,15 @@ namespace Kodomo.Access.Transfers
         /// <summary>ISO 8601 text.</summary>
         public string CreatedUtc { get; set; }
         public List<TransferLine> Lines { get; set; }
+        /// <summary>The server's change number of this document (the sync cursor).</summary>
+        public long Sequence { get; set; }
     }
 
     public sealed class TransferLine
     {
+        /// <summary>Clave, or barcode when the product has no clave: how the receiving branch finds it.</summary>
+        public string ProductCode { get; set; }
+        public string ProductName { get; set; }
         public decimal Quantity { get; set; }
         public decimal ReceivedQuantity { get; set; }
     }

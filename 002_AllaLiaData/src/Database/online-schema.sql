@@ -31,6 +31,7 @@ CREATE TABLE IF NOT EXISTS email_report_history (
     state TEXT NOT NULL,
     attempts INTEGER NOT NULL DEFAULT 0,
     last_error TEXT,
+    last_try TEXT,
     UNIQUE (kind, period)
 );
 
@@ -54,5 +55,7 @@ CREATE TABLE IF NOT EXISTS cloud_binding (
     branch_id TEXT,
     branch TEXT,
     database_id TEXT,
-    generation INTEGER NOT NULL DEFAULT 0
+    generation INTEGER NOT NULL DEFAULT 0,
+    is_primary INTEGER NOT NULL DEFAULT 0,
+    last_backup TEXT
 );

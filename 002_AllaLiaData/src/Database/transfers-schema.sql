@@ -41,3 +41,10 @@ CREATE TABLE IF NOT EXISTS transfer_receipts (
     user_id INTEGER NOT NULL
 );
 CREATE INDEX IF NOT EXISTS ix_transfer_receipts_document ON transfer_receipts(document_id);
+
+-- TransferDocument de esta sucursal (enviados y recibidos): caché para listas y alertas.
+CREATE TABLE IF NOT EXISTS transfer_documents (
+    id TEXT PRIMARY KEY,
+    payload TEXT NOT NULL,
+    payload_hash TEXT NOT NULL
+);

@@ -215,6 +215,12 @@ namespace AllaLia.UI.Forms
             Shown += (s, e) => _buscar.Focus();
         }
 
+        /// <summary>
+        /// Enter in the product box (a scanner ends with Enter) goes on to the box's KeyDown, which
+        /// adds the product; AcceptButton would otherwise take it and open the payment.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData) => keyData == Keys.Return && _buscar.Focused ? false : base.ProcessDialogKey(keyData);
+
         private void BuscarYAgregar()
         {
             // An exact lookup is tried first. If nothing matches, the search dialog opens seeded

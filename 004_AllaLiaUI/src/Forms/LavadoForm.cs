@@ -120,11 +120,13 @@ namespace AllaLia.UI.Forms
             Nav("👥", "Clientes", () => Abrir(new ClientesForm(_s)));
             Nav("💵", "Caja", AbrirCaja);
             Nav("✂", "Corte de caja", AbrirCorte);
+            Nav("🕑", "Turnos", () => AbrirConPermiso("caja.corte", "Turnos", () => new TurnosForm(_s)));
             Nav("🔎", "Consultar ticket", () => Abrir(new ConsultarTicketForm(_s)));
             Nav("↩", "Devoluciones", () => Abrir(new DevolucionesForm(_s)));
             Nav("🛒", "Productos de venta", () => AbrirConPermiso("productos.administrar", "Administrar productos de venta", () => new ProductosForm(_s, false)));
             Nav("🧴", "Insumos internos", () => AbrirConPermiso("productos.administrar", "Administrar insumos internos", () => new ProductosForm(_s, true)));
             Nav("🚚", "Proveedores", () => AbrirConPermiso("proveedores.administrar", "Proveedores", () => new ProveedoresForm(_s)));
+            Nav("📦", "Compras", () => AbrirConPermiso("compras.administrar", "Compras", () => new ComprasForm(_s)));
             Nav("📊", "Reportes", () => AbrirConPermiso("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
             Nav("👤", "Usuarios", () => AbrirConPermiso("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));
             Nav("⚙", "Configuración", () => AbrirConPermiso("configuracion.editar", "Configuración", () => new ConfiguracionLavadoForm(_s)));

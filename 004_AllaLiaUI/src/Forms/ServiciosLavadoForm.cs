@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using AllaLia.Core.Models;
-using AllaLia.Services.Services;
 
 namespace AllaLia.UI.Forms
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using AllaLia.Core.Models;
-using AllaLia.Services.Services;
 
 namespace AllaLia.UI.Forms
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using AllaLia.Core.Dtos;
-using AllaLia.Services.Services;
 
 namespace AllaLia.UI.Forms
 {

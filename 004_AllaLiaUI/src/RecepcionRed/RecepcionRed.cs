@@ -2,11 +2,12 @@ using AllaLia.Core;
 using AllaLia.Printing;
 using AllaLia.Services;
 using AllaLia.UI.Forms;
-using AllaLia.UI.Recepcion;
 using System;
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -93,13 +94,49 @@ namespace AllaLia.UI.RecepcionRed
             // minutes back so a clock running slightly behind still accepts it.
             if (bytes == null)
             {
-                using (var rsa = RSA.Create(3072))
-                using (var nuevo = new CertificateRequest("CN=Recepcion", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-                { CertificateExtensions = { new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true) } }
-                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5))) bytes = nuevo.Export(X509ContentType.Pfx);
+                // Mono 6.8 has no CertificateRequest: the method naming it runs only where the type exists.
+                bytes = typeof(RSACertificateExtensions).Assembly.GetType("System.Security.Cryptography.X509Certificates.CertificateRequest") != null
+                    ? CrearCertificado() : CrearCertificadoMono();
                 Save("principal.cert", bytes);
             }
             return new X509Certificate2(bytes, (string)null, X509KeyStorageFlags.UserKeySet);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static byte[] CrearCertificado()
+        {
+            using (var rsa = RSA.Create(3072))
+            using (var nuevo = new CertificateRequest("CN=Recepcion", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            { CertificateExtensions = { new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true) } }
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5))) return nuevo.Export(X509ContentType.Pfx);
+        }
+        /// <summary>
+        /// The same certificate built with Mono.Security (in Mono's GAC), reached by reflection so the
+        /// Windows build needs no reference. RSA.Create(3072) gives 1024 bits on Mono, so the key is
+        /// made with RSACryptoServiceProvider.
+        /// </summary>
+        private static byte[] CrearCertificadoMono()
+        {
+            var mono = Assembly.Load("Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            object Nuevo(string tipo, params object[] datos) => Activator.CreateInstance(mono.GetType("Mono.Security.X509." + tipo), datos);
+            object Usar(object o, string miembro, params object[] datos) => o.GetType().InvokeMember(miembro,
+                BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, o, datos);
+            void Poner(object o, string propiedad, object valor) => o.GetType().GetProperty(propiedad).SetValue(o, valor);
+            using (var rsa = new RSACryptoServiceProvider(3072))
+            {
+                var certificado = Nuevo("X509CertificateBuilder", (byte)3);
+                var uso = Nuevo("Extensions.KeyUsageExtension");
+                // 0xA0 = digitalSignature | keyEncipherment.
+                Poner(uso, "KeyUsage", Enum.ToObject(mono.GetType("Mono.Security.X509.Extensions.KeyUsages"), 0xA0)); Poner(uso, "Critical", true);
+                Usar(Usar(certificado, "Extensions"), "Add", uso);
+                // The serial number is written as given (big-endian): a clear top bit keeps it positive.
+                var serie = Guid.NewGuid().ToByteArray(); serie[0] &= 0x7F;
+                foreach (var (nombre, valor) in new (string, object)[] { ("SerialNumber", serie), ("IssuerName", "CN=Recepcion"),
+                    ("SubjectName", "CN=Recepcion"), ("NotBefore", DateTime.UtcNow.AddMinutes(-5)), ("NotAfter", DateTime.UtcNow.AddYears(5)),
+                    ("SubjectPublicKey", rsa), ("Hash", "SHA256") }) Poner(certificado, nombre, valor);
+                var pfx = Nuevo("PKCS12"); Poner(pfx, "Password", "");
+                Usar(pfx, "AddCertificate", Nuevo("X509Certificate", Usar(certificado, "Sign", rsa))); Usar(pfx, "AddPkcs8ShroudedKeyBag", rsa);
+                return (byte[])Usar(pfx, "GetBytes");
+            }
         }
     }
 }
