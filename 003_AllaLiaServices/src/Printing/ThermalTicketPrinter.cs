@@ -139,7 +139,7 @@ namespace AllaLia.Printing
         private static int Puntos(TicketData d) => d.AnchoMm >= 80 ? 576 : 384;
 
         // PNG en base64 a GS v 0 de 1 bit: ancho del papel, logo centrado y a lo más medio ancho de alto.
-        private static byte[] RasterizarLogo(string png, int puntos)
+        public static byte[] RasterizarLogo(string png, int puntos)
         {
             if (string.IsNullOrEmpty(png)) return null;
             try

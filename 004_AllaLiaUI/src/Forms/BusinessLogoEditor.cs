@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using AllaLia.Core.Models;
 using AllaLia.Data;
+using AllaLia.Printing;
 
 namespace AllaLia.UI.Forms
 {
@@ -75,34 +76,10 @@ namespace AllaLia.UI.Forms
             if (_ruta == null) { PreviewRequested(null, null, null); return; }
             try
             {
-                byte[] png = File.ReadAllBytes(_ruta);
-                using (var ms = new MemoryStream(png)) using (var img = Image.FromStream(ms))
-                    PreviewRequested(Convert.ToBase64String(png), Raster(img, 384), Raster(img, 576));
+                string png = Convert.ToBase64String(File.ReadAllBytes(_ruta));
+                PreviewRequested(png, ThermalTicketPrinter.RasterizarLogo(png, 384), ThermalTicketPrinter.RasterizarLogo(png, 576));
             }
             catch (Exception ex) { MessageBox.Show("No se pudo leer el logo:\n" + ex.Message, "AllaLia"); }
-        }
-
-        /// <summary>
-        /// Comando ESC/POS GS v 0 de 1 bit a todo el ancho del papel (puntos), con el logo centrado y a
-        /// lo más de medio ancho de alto. Lo transparente queda blanco; un punto es negro si es oscuro.
-        /// </summary>
-        private static byte[] Raster(Image img, int puntos)
-        {
-            double f = Math.Min(1.0, Math.Min((double)puntos / img.Width, puntos / 2.0 / img.Height));
-            int w = Math.Max(1, (int)(img.Width * f)), alto = Math.Max(1, (int)(img.Height * f)), bw = puntos / 8;
-            using (var bmp = new Bitmap(puntos, alto))
-            {
-                using (var g = Graphics.FromImage(bmp)) { g.Clear(Color.White); g.DrawImage(img, (puntos - w) / 2, 0, w, alto); }
-                var r = new byte[8 + bw * alto];
-                new byte[] { 0x1D, 0x76, 0x30, 0, (byte)bw, (byte)(bw >> 8), (byte)alto, (byte)(alto >> 8) }.CopyTo(r, 0);
-                for (int y = 0; y < alto; y++)
-                    for (int x = 0; x < puntos; x++)
-                    {
-                        Color c = bmp.GetPixel(x, y);
-                        if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) r[8 + y * bw + x / 8] |= (byte)(0x80 >> (x % 8));
-                    }
-                return r;
-            }
         }
     }
 }

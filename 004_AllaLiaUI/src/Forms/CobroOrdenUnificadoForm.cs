@@ -210,7 +210,7 @@ namespace AllaLia.UI.Forms
             KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.F12) { Cobrar(); e.Handled = true; }
-                else if (e.KeyCode == Keys.Delete) { Quitar(); e.Handled = true; }
+                else if (e.KeyCode == Keys.Delete && !_buscar.Focused) { Quitar(); e.Handled = true; }
             };
             Shown += (s, e) => _buscar.Focus();
         }

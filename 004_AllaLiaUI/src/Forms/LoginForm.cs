@@ -18,7 +18,7 @@ namespace AllaLia.UI.Forms
         {
             _s = s;
             var p = AccessFormLayout.Start(this, "Iniciar sesión", "Escribe tu usuario y contraseña de " + s.Config.NegocioNombre + ".");
-            StartPosition = FormStartPosition.CenterScreen;
+            StartPosition = FormStartPosition.CenterScreen; ClientSize = new System.Drawing.Size(520, 430);
             _usuario = AccessFormLayout.Field(p, "Usuario", "Usuario");
             _password = AccessFormLayout.Field(p, "Contraseña", "Contrasena", true);
             AccessFormLayout.ShowPassword(p, _password);

@@ -55,7 +55,7 @@ namespace AllaLia.UI.Forms
         public static void EstiloBotonSidebar(Button b)
         {
             b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderSize = 0;
-            b.BackColor = Sidebar; b.ForeColor = Color.White; b.Font = FuenteGrande;
+            b.BackColor = Sidebar; b.ForeColor = Color.White; b.Font = FuenteBase;
             b.TextAlign = ContentAlignment.MiddleLeft; b.Padding = new Padding(16, 0, 0, 0); b.Cursor = Cursors.Hand;
         }
 
