@@ -4,9 +4,6 @@ using System.IO.Compression;
 using System.Text;
 using AllaLia.Core.Dtos;
 using AllaLia.Core.Enums;
-using AllaLia.Data;
-using AllaLia.Data.Repositories;
-using AllaLia.Services;
 using Xunit;
 
 namespace AllaLia.Tests
@@ -16,31 +13,32 @@ namespace AllaLia.Tests
         [Fact]
         public void ImportacionCsv_CreaLaFilaBuenaVendible_YReportaLaMala()
         {
-            using (var t = new Tienda())
+            using (var db = new BaseTemporal().Entrar())
             {
-                string ruta = Path.Combine(t.Db.Carpeta, "productos.csv");
+                var s = db.S;
+                string ruta = Path.Combine(db.Carpeta, "productos.csv");
                 File.WriteAllLines(ruta, new[] { "codigo_barras;nombre;precio_venta;costo;existencia;categoria;clave",
                     "750111;Shampoo;$45,50;20;12;Químicos;SHA", "750222;Cera;caro;10;1;;" });
 
-                var r = t.Productos.ImportarProductos(ruta, 1);
+                var r = s.Productos.ImportarProductos(ruta, 1);
                 Assert.Equal(new[] { 1, 0, 1 }, new[] { r.Creados, r.Actualizados, r.Errores });
                 Assert.StartsWith("Fila 3:", Assert.Single(r.Mensajes));
-                var p = t.Productos.BuscarParaVenta("SHA");
+                var p = s.Productos.BuscarParaVenta("SHA");
                 Assert.True(p.EsVendible);
                 Assert.Equal(new[] { 45.5m, 12m }, new[] { p.PrecioVenta, p.Existencia });
-                Assert.Null(t.Productos.BuscarParaVenta("750222"));
+                Assert.Null(s.Productos.BuscarParaVenta("750222"));
             }
         }
 
         [Fact]
         public void ReporteDelDia_SeExportaAPdfCsvYExcel_YCadaArchivoLlevaElFolio()
         {
-            using (var t = new Tienda())
+            using (var db = new BaseTemporal().Entrar().ConCaja())
             {
-                var venta = t.Vender(t.Linea("Cera", 100m, 1m), new PagoInput(MetodoPago.Efectivo, 100m));
-                var reportes = new ReporteService(new VentaRepository(t.Db.Factory), t.Config);
+                var venta = db.Vender(db.Linea("Cera", 100m, 1m), new PagoInput(MetodoPago.Efectivo, 100m));
+                var reportes = db.S.Reportes;
                 var rep = reportes.VentasDelDia(DateTime.Now);
-                string Ruta(string ext) => Path.Combine(t.Db.Carpeta, "reporte." + ext);
+                string Ruta(string ext) => Path.Combine(db.Carpeta, "reporte." + ext);
                 reportes.ExportarPdf(rep, Ruta("pdf"));
                 reportes.ExportarCsv(rep, Ruta("csv"));
                 reportes.ExportarExcel(rep, Ruta("xlsx"));
@@ -58,13 +56,13 @@ namespace AllaLia.Tests
         [Fact]
         public void Respaldo_PodaLosViejos_YRestaurarloDevuelveLosDatos()
         {
-            using (var t = new Tienda())
+            using (var db = new BaseTemporal().Entrar())
             {
-                string carpeta = Path.Combine(t.Db.Carpeta, "respaldos");
+                string carpeta = Path.Combine(db.Carpeta, "respaldos");
                 Directory.CreateDirectory(carpeta);
                 foreach (var nombre in new[] { "allalia_20200101_000000_000.db", "allalia_20200102_000000_000.db", "notas.db" })
                     File.WriteAllText(Path.Combine(carpeta, nombre), "viejo");
-                var backup = new BackupService(AppPaths.DatabasePath);
+                var backup = db.S.Backup;
 
                 backup.CrearRespaldoYPodar(carpeta, 2);
                 var quedan = backup.Listar(carpeta);
@@ -72,10 +70,10 @@ namespace AllaLia.Tests
                 Assert.Equal("allalia_20200102_000000_000.db", quedan[1].Name);
                 Assert.True(File.Exists(Path.Combine(carpeta, "notas.db")));
 
-                t.Config.Guardar("negocio.nombre", "Cambiado");
+                db.S.Config.Guardar("negocio.nombre", "Cambiado");
                 Assert.Throws<InvalidOperationException>(() => backup.Restaurar(Path.Combine(carpeta, "notas.db")));
                 backup.Restaurar(quedan[0].FullName);
-                Assert.Equal("Lavado Sol", t.Config.NegocioNombre);
+                Assert.Equal("Lavado Sol", db.S.Config.NegocioNombre);
             }
         }
     }

@@ -41,10 +41,16 @@ namespace AllaLia.UI.Forms
             _password.Clear();
             if (u == null) { _estado.Text = "Usuario o contraseña incorrectos."; _password.Focus(); return; }
             if (u.RequiereCambioPassword && !CambiarPassword(u)) return;
-            _s.Session.Iniciar(u, _s.Auth.ObtenerPermisos(u.Id));
-            _s.Auditoria.Registrar(u.Id, "login", null, null, null);
+            IniciarSesion(_s, u);
             DialogResult = DialogResult.OK;
             Close();
+        }
+
+        /// <summary>La sesión del usuario ya validado, con sus permisos leídos de la base, y su "login" en la auditoría.</summary>
+        internal static void IniciarSesion(AppServices s, Usuario u)
+        {
+            s.Session.Iniciar(u, s.Auth.ObtenerPermisos(u.Id));
+            s.Auditoria.Registrar(u.Id, "login", null, null, null);
         }
 
         // Cancelling leaves the user out; the form stays open for another attempt.
