@@ -17,8 +17,6 @@ namespace AllaLia.Services
         public Usuario UsuarioActual { get; private set; }
         /// <summary>Null mientras la caja del usuario está cerrada.</summary>
         public CajaSesion CajaActual { get; set; }
-        /// <summary>Permisos leídos al iniciar sesión (AuthService.ObtenerPermisos).</summary>
-        public HashSet<string> Permisos => _permisos;
         public long Revision => Interlocked.Read(ref _revision);
 
         public bool TienePermiso(string clave) => UsuarioActual != null && clave != null && _permisos.Contains(clave);

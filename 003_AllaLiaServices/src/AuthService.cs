@@ -11,7 +11,7 @@ namespace AllaLia.Services
     {
         /// <summary>Tras este número de contraseñas incorrectas seguidas el usuario queda bloqueado.</summary>
         public const int MaxIntentos = 5;
-        public static readonly TimeSpan DuracionBloqueo = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan DuracionBloqueo = TimeSpan.FromMinutes(5);
 
         private readonly IUsuarioRepository _repo;
         public AuthService(IUsuarioRepository repo) { _repo = repo; }

@@ -15,7 +15,6 @@ namespace AllaLia.Services
         public int Crear(Cliente c)
         {
             Validar(c);
-            c.Nombre = c.Nombre.Trim();
             c.Activo = true;
             return _repo.Crear(c);
         }
@@ -23,7 +22,6 @@ namespace AllaLia.Services
         public void Actualizar(Cliente c)
         {
             Validar(c);
-            c.Nombre = c.Nombre.Trim();
             _repo.Actualizar(c);
         }
 
@@ -31,6 +29,7 @@ namespace AllaLia.Services
         {
             if (c == null) throw new ArgumentNullException("c");
             if (string.IsNullOrWhiteSpace(c.Nombre)) throw new ArgumentException("El nombre del cliente es obligatorio.");
+            c.Nombre = c.Nombre.Trim();
         }
     }
 }

@@ -62,7 +62,6 @@ namespace AllaLia.Services
         public bool ImpuestoIncluido => GetBool(ConfigKeys.ImpuestoIncluido, true);
         /// <summary>"" cuando no se eligió carpeta; quien llama usa entonces la carpeta por omisión.</summary>
         public string RespaldoCarpeta => Get(ConfigKeys.RespaldoCarpeta, "");
-        public string FolioPrefijo => Get(ConfigKeys.FolioPrefijo, "Folio");
 
         private string NoVacio(string clave, string porDefecto)
         {

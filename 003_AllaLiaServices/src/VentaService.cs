@@ -28,8 +28,9 @@ namespace AllaLia.Services
         /// </summary>
         public TotalesVenta CalcularTotales(IList<VentaLinea> lineas, decimal descuentoGeneral)
         {
-            decimal bruto = (lineas ?? new List<VentaLinea>()).Sum(l => Redondear(l.PrecioUnitario * l.Cantidad));
-            decimal descuento = Math.Min(bruto, (lineas ?? new List<VentaLinea>()).Sum(l => l.Descuento) + descuentoGeneral);
+            lineas = lineas ?? new List<VentaLinea>();
+            decimal bruto = lineas.Sum(l => Redondear(l.PrecioUnitario * l.Cantidad));
+            decimal descuento = Math.Min(bruto, lineas.Sum(l => l.Descuento) + descuentoGeneral);
             decimal neto = Math.Max(0m, bruto - descuento);
             decimal tasa = _config.ImpuestoActivo ? _config.ImpuestoTasa : 0m;
             TotalesVenta t = new TotalesVenta { Subtotal = bruto, Descuento = descuento, Total = neto };

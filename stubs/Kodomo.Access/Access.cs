@@ -1,4 +1,5 @@
 // Stand-in for the maker's client library (Kodomo.Access), written from its callers.
+using System;
 using System.Security.Cryptography;
 using System.Text;
 using Kodomo.Access.Reports;
@@ -10,14 +11,8 @@ namespace Kodomo.Access
         /// <summary>SHA-256 of the UTF-8 text as 64 lower-case hex characters (safe in file and pipe names).</summary>
         public static string Hash(string text)
         {
-            using (var sha = SHA256.Create()) return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
-        }
-
-        internal static string Hex(byte[] bytes)
-        {
-            var sb = new StringBuilder(bytes.Length * 2);
-            foreach (var b in bytes) sb.Append(b.ToString("x2"));
-            return sb.ToString();
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
         }
     }
 

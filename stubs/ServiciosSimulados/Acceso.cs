@@ -29,13 +29,9 @@ namespace AllaLia.Simulado
         }
         public sealed class AccesoAviso { public string Id { get; set; } public string OwnerId { get; set; } public string Authority { get; set; } public string Subject { get; set; } public string Text { get; set; } }
 
-        partial void RegistrarAcceso() { rutas["lavado-local-acceso/api/v1/"] = Acceso; }
-
         /// <summary>For the other stand-in services: true while the authority token was issued to that owner and has not expired.</summary>
         bool AutoridadValida(string propietario, string autoridad) =>
             autoridad != null && autoridades.TryGetValue(AccessTokens.Hash(autoridad), out var a) && a.Owner == propietario && a.Vence > DateTime.UtcNow;
-
-        partial void ComprobarAutoridad(string cuenta, string autoridad, ref bool valida) { valida = valida && AutoridadValida(cuenta, autoridad); }
 
         /// <summary>The verified e-mail of an owner, or null.</summary>
         string CorreoDe(string propietario) { foreach (var c in cuentasAcceso) if (c.Value == propietario) return c.Key; return null; }

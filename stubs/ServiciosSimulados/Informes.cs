@@ -6,14 +6,12 @@ namespace AllaLia.Simulado
 {
     public sealed partial class ServidorSimulado
     {
-        public sealed class RegistroInforme { public string Modulo { get; set; } public string Exponente { get; set; } public string Correo { get; set; } public string Sucursal { get; set; } public string SucursalId { get; set; } public string Negocio { get; set; } }
-        public sealed class InformeCorreo { public string Tipo { get; set; } public string Periodo { get; set; } public string Asunto { get; set; } public string Cuerpo { get; set; } }
+        public sealed class RegistroInforme { public string Modulo { get; set; } public string Exponente { get; set; } public string Correo { get; set; } public string SucursalId { get; set; } }
+        public sealed class InformeCorreo { public string Asunto { get; set; } public string Cuerpo { get; set; } }
 
         /// <summary>Senders by ClientId.</summary>
         readonly Dictionary<string, RegistroInforme> emisores = new Dictionary<string, RegistroInforme>();
         readonly HashSet<string> noncesUsados = new HashSet<string>();
-
-        partial void RegistrarInformes() { rutas["lavado-local-informes/api/v1/"] = Informes; }
 
         /// <summary>True when the request is signed by that key and its nonce was never seen.</summary>
         bool FirmaValida(SignedRequest r, string modulo, string exponente) =>

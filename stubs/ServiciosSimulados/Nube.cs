@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Kodomo.Access;
 using Kodomo.Access.Reports;
 
@@ -21,7 +20,7 @@ namespace AllaLia.Simulado
         }
         internal sealed class DispositivoNube { public string Id, Cuenta; public SucursalNube Sucursal; public bool EsPrincipal => Sucursal.Principal == Id; }
 
-        public sealed class SolicitudVinculo { public string Account { get; set; } public string Authority { get; set; } public string Mode { get; set; } public string Business { get; set; } public string Branch { get; set; } public string Version { get; set; } }
+        public sealed class SolicitudVinculo { public string Account { get; set; } public string Authority { get; set; } public string Mode { get; set; } public string Business { get; set; } public string Branch { get; set; } }
         public sealed class VinculoNube
         {
             public string AccountId { get; set; } public string DeviceToken { get; set; } public string DeviceId { get; set; }
@@ -30,7 +29,7 @@ namespace AllaLia.Simulado
         }
         public sealed class SucursalListada { public string Id { get; set; } public string BusinessId { get; set; } public string Business { get; set; } public string Name { get; set; } public string DatabaseId { get; set; } public int Generation { get; set; } }
         public sealed class ReclamoPrincipal { public SignedRequest Proof { get; set; } }
-        public sealed class RespaldoNube { public int Generation { get; set; } public string Version { get; set; } public string Data { get; set; } }
+        public sealed class RespaldoNube { public int Generation { get; set; } public string Data { get; set; } }
 
         readonly Dictionary<string, NegocioNube> negociosNube = new Dictionary<string, NegocioNube>();
         readonly Dictionary<string, SucursalNube> sucursalesNube = new Dictionary<string, SucursalNube>();
@@ -47,14 +46,6 @@ namespace AllaLia.Simulado
         /// <summary>Every branch of a business.</summary>
         internal IEnumerable<SucursalNube> SucursalesDe(NegocioNube negocio) => sucursalesNube.Values.Where(b => b.Negocio == negocio);
 
-        /// <summary>
-        /// The access service may check the owner's authority here; without it any non-empty authority
-        /// for the account is accepted.
-        /// </summary>
-        partial void ComprobarAutoridad(string cuenta, string autoridad, ref bool valida);
-
-        partial void RegistrarNube() { rutas["lavado-local-respaldos/api/v1/"] = Nube; }
-
         static string NuevoId() => Guid.NewGuid().ToString("N");
 
         Respuesta Nube(Solicitud s)
@@ -62,9 +53,7 @@ namespace AllaLia.Simulado
             if (s.Ruta == "sucursales" || s.Ruta == "dispositivos")
             {
                 var q = s.Leer<SolicitudVinculo>();
-                bool valida = !string.IsNullOrEmpty(q.Account) && !string.IsNullOrEmpty(q.Authority);
-                ComprobarAutoridad(q.Account, q.Authority, ref valida);
-                if (!valida) return Respuesta.Error(403, "La autorización del dueño no es válida. Verifica tu correo de nuevo.");
+                if (!AutoridadValida(q.Account, q.Authority)) return Respuesta.Error(403, "La autorización del dueño no es válida. Verifica tu correo de nuevo.");
                 if (s.Ruta == "sucursales")
                     return Respuesta.Ok(sucursalesNube.Values.Where(b => b.Negocio.Cuenta == q.Account).Select(b => new SucursalListada
                         { Id = b.Id, BusinessId = b.Negocio.Id, Business = b.Negocio.Nombre, Name = b.Nombre, DatabaseId = b.BaseId, Generation = b.Generacion }).ToList());
@@ -115,9 +104,7 @@ namespace AllaLia.Simulado
                 sucursalesNube.Add((b = new SucursalNube { Id = NuevoId(), Nombre = q.Branch, BaseId = NuevoId(), Negocio = n }).Id, b);
             }
             var d = new DispositivoNube { Id = NuevoId(), Cuenta = q.Account, Sucursal = b };
-            var bytes = new byte[32];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
-            string token = Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            string token = TokenAcceso();
             dispositivosNube.Add(AccessTokens.Hash(token), d);
             // A branch without a primary takes its first device.
             if (b.Principal == null) { b.Principal = d.Id; b.Generacion++; }

@@ -50,16 +50,13 @@ namespace AllaLia.Simulado
             CarpetaCorreo = carpetaCorreo;
             Directory.CreateDirectory(carpetaCorreo);
             http.Prefixes.Add(Url);
-            RegistrarAcceso();
-            RegistrarInformes();
-            RegistrarNube();
-            RegistrarTraspasos();
+            rutas["lavado-local-acceso/api/v1/"] = Acceso;
+            rutas["lavado-local-informes/api/v1/"] = Informes;
+            rutas["lavado-local-respaldos/api/v1/"] = Nube;
+            // The longer prefix wins over the cloud's lavado-local-respaldos/api/v1/.
+            rutas["lavado-local-respaldos/api/v1/inventario-sucursales/"] = Existencias;
+            rutas["lavado-local-traspasos/api/v1/"] = Traspasos;
         }
-
-        partial void RegistrarAcceso();
-        partial void RegistrarInformes();
-        partial void RegistrarNube();
-        partial void RegistrarTraspasos();
 
         public void Iniciar()
         {
@@ -103,16 +100,15 @@ namespace AllaLia.Simulado
             ctx.Response.Close();
         }
 
-        /// <summary>"Sends" a message by writing it to the mail folder; returns the file path.</summary>
-        public string EnviarCorreo(string para, string asunto, string cuerpo)
+        /// <summary>"Sends" a message by writing it to the mail folder.</summary>
+        void EnviarCorreo(string para, string asunto, string cuerpo)
         {
             string ruta = Path.Combine(CarpetaCorreo, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".eml");
             File.WriteAllText(ruta, "To: " + para + "\r\nSubject: " + asunto + "\r\n\r\n" + cuerpo + "\r\n", Encoding.UTF8);
-            return ruta;
         }
 
         /// <summary>RSA-SHA256 signature (base64) of the UTF-8 text with the access key.</summary>
-        public string Firmar(string texto) =>
+        string Firmar(string texto) =>
             Convert.ToBase64String(clave.SignData(Encoding.UTF8.GetBytes(texto), new SHA256CryptoServiceProvider()));
 
         public static string Json(object valor)

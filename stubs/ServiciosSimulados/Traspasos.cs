@@ -10,7 +10,7 @@ namespace AllaLia.Simulado
 {
     public sealed partial class ServidorSimulado
     {
-        public sealed class HabilitacionTraspasos { public TransferContext Context { get; set; } public string Owner { get; set; } public string Authority { get; set; } }
+        public sealed class HabilitacionTraspasos { public string Owner { get; set; } public string Authority { get; set; } }
         /// <summary>An outbox entry of a branch: Payload is a TransferDocument (enviar, devolver) or a TransferReceiptRequest (recibir).</summary>
         public sealed class OperacionTraspaso
         {
@@ -24,13 +24,6 @@ namespace AllaLia.Simulado
         readonly HashSet<string> sucursalesConTraspasos = new HashSet<string>();
         long secuenciaTraspasos;
 
-        partial void RegistrarTraspasos()
-        {
-            rutas["lavado-local-traspasos/api/v1/"] = Traspasos;
-            // The longer prefix wins over the cloud's lavado-local-respaldos/api/v1/.
-            rutas["lavado-local-respaldos/api/v1/inventario-sucursales/"] = Existencias;
-        }
-
         Respuesta Traspasos(Solicitud s)
         {
             var d = DispositivoPorToken(s.Token);
@@ -39,9 +32,7 @@ namespace AllaLia.Simulado
             if (s.Ruta == "habilitar")
             {
                 var h = s.Leer<HabilitacionTraspasos>();
-                bool valida = h.Owner == suc.Negocio.Cuenta && !string.IsNullOrEmpty(h.Authority);
-                ComprobarAutoridad(h.Owner, h.Authority, ref valida);
-                if (!valida) return Respuesta.Error(403, "La autorización del dueño no es válida para este negocio.");
+                if (h.Owner != suc.Negocio.Cuenta || !AutoridadValida(h.Owner, h.Authority)) return Respuesta.Error(403, "La autorización del dueño no es válida para este negocio.");
                 sucursalesConTraspasos.Add(suc.Id);
                 return Respuesta.Ok(null);
             }

@@ -23,7 +23,6 @@ namespace AllaLia.Core.Interfaces
     public interface IConfiguracionRepository
     {
         string Obtener(string clave);
-        Dictionary<string, string> ObtenerTodos();
         void Guardar(string clave, string valor);
         void GuardarVarios(IDictionary<string, string> valores);
     }
@@ -58,7 +57,7 @@ namespace AllaLia.Core.Interfaces
         CajaSesion ObtenerAbiertaDeUsuario(int usuarioId);
         List<CajaSesion> ListarAbiertas();
         int RegistrarMovimiento(MovimientoCaja movimiento);
-        /// <summary>Totales de la sesión abierta, sin efectivo contado ni diferencia.</summary>
+        /// <summary>Totales de la sesión abierta, sin efectivo contado ni diferencia; null si no está abierta.</summary>
         CorteCaja CalcularCorte(int cajaSesionId);
         /// <summary>Guarda el corte y cierra la sesión en una transacción; devuelve el Id del corte.</summary>
         int Cerrar(CorteCaja corte);

@@ -22,15 +22,12 @@ namespace AllaLia.Core.Models
         /// <summary>Cambio entregado; los pagos en efectivo se guardan tal como se recibieron.</summary>
         public decimal Cambio { get; set; }
         public string Estado { get; set; }
-        public string MotivoCancelacion { get; set; }
         public List<DetalleVenta> Detalles { get; set; } = new List<DetalleVenta>();
         public List<PagoInput> Pagos { get; set; } = new List<PagoInput>();
     }
 
     public class DetalleVenta
     {
-        public int Id { get; set; }
-        public int VentaId { get; set; }
         /// <summary>Null para servicios y productos comunes, que no mueven inventario.</summary>
         public int? ProductoId { get; set; }
         public string Descripcion { get; set; }
@@ -58,24 +55,19 @@ namespace AllaLia.Core.Models
     public class CajaSesion
     {
         public int Id { get; set; }
-        public int UsuarioId { get; set; }
         public string UsuarioNombre { get; set; }
-        public string Estado { get; set; }
         public DateTime FechaApertura { get; set; }
         public decimal MontoInicial { get; set; }
-        public DateTime? FechaCierre { get; set; }
     }
 
     /// <summary>Entrada, salida o devolución de efectivo en una sesión de caja.</summary>
     public class MovimientoCaja
     {
-        public int Id { get; set; }
         public int CajaSesionId { get; set; }
         public int UsuarioId { get; set; }
         public string Tipo { get; set; }
         public decimal Monto { get; set; }
         public string Motivo { get; set; }
-        public string Referencia { get; set; }
         public DateTime Fecha { get; set; }
     }
 

@@ -17,13 +17,13 @@ CREATE TABLE IF NOT EXISTS email_report_settings (
     daily INTEGER NOT NULL DEFAULT 1,
     weekly INTEGER NOT NULL DEFAULT 0,
     alerts INTEGER NOT NULL DEFAULT 1,
-    hour INTEGER NOT NULL DEFAULT 8 CHECK (hour BETWEEN 0 AND 23),
+    hour INTEGER NOT NULL DEFAULT 8,
     last_day TEXT,
     last_cut INTEGER NOT NULL DEFAULT 0,
     last_week TEXT
 );
 
--- EmailReportHistory: un informe por tipo y periodo.
+-- EmailReportHistory: un informe por tipo y periodo (id = 'tipo:periodo').
 CREATE TABLE IF NOT EXISTS email_report_history (
     id TEXT PRIMARY KEY,
     kind TEXT NOT NULL,
@@ -31,8 +31,7 @@ CREATE TABLE IF NOT EXISTS email_report_history (
     state TEXT NOT NULL,
     attempts INTEGER NOT NULL DEFAULT 0,
     last_error TEXT,
-    last_try TEXT,
-    UNIQUE (kind, period)
+    last_try TEXT
 );
 
 -- Avisos de acceso por correo pendientes de enviar (EmailAccessService.FlushNotifications).

@@ -322,7 +322,6 @@ CREATE TABLE IF NOT EXISTS auditoria (
     detalle TEXT,
     fecha TEXT NOT NULL
 );
-CREATE INDEX IF NOT EXISTS ix_auditoria_fecha ON auditoria(fecha);
 
 -- Recepción de mercancía compartida por la red local.
 CREATE TABLE IF NOT EXISTS recepciones_compartidas (
@@ -393,13 +392,8 @@ INSERT OR IGNORE INTO permisos (clave, descripcion) VALUES
     ('lavado.servicios', 'Administrar el catálogo de servicios de lavado'),
     ('lavado.vehiculos', 'Administrar el catálogo de vehículos');
 
-INSERT OR IGNORE INTO rol_permisos (rol_id, permiso_id)
-    SELECT 1, id FROM permisos WHERE clave IN (
-        'traspasos.ver', 'traspasos.devolver', 'traspasos.enviar', 'traspasos.recibir', 'traspasos.configurar',
-        'venta.cancelar', 'venta.descuento', 'productos.administrar', 'producto.eliminar', 'inventario.ajustar',
-        'caja.salida', 'caja.corte', 'usuarios.administrar', 'configuracion.editar', 'reportes.ver',
-        'respaldo.administrar', 'sucursales.stock.ver', 'compras.productos.capturar', 'compras.administrar',
-        'proveedores.administrar', 'lavado.ordenes', 'lavado.servicios', 'lavado.vehiculos');
+-- Administrador: todos los permisos.
+INSERT OR IGNORE INTO rol_permisos (rol_id, permiso_id) SELECT 1, id FROM permisos;
 
 -- Encargado: todo salvo dar de baja productos (sólo administrador), usuarios, configuración,
 -- respaldos y alta de sucursales.
@@ -417,6 +411,4 @@ INSERT OR IGNORE INTO rol_permisos (rol_id, permiso_id)
         'caja.salida', 'compras.administrar', 'lavado.ordenes', 'lavado.vehiculos');
 
 -- La siguiente venta usa folio.consecutivo (MantenimientoRepository lo reinicia a '1').
-INSERT OR IGNORE INTO configuracion (clave, valor) VALUES
-    ('folio.consecutivo', '1'),
-    ('folio.prefijo', 'Folio');
+INSERT OR IGNORE INTO configuracion (clave, valor) VALUES ('folio.consecutivo', '1');

@@ -2,4 +2,3 @@
 -- vez, por eso el ALTER es seguro). Una devolución sale por transfer_outbox como un documento
 -- nuevo; esta columna guarda el traspaso original que devuelve.
 ALTER TABLE transfer_outbox ADD COLUMN return_of_transfer_id TEXT;
-CREATE INDEX IF NOT EXISTS ix_transfer_outbox_devolucion ON transfer_outbox(return_of_transfer_id);

@@ -10,7 +10,6 @@ CREATE TABLE IF NOT EXISTS transfer_local_state (
     database_id TEXT,
     device_id TEXT,
     generation INTEGER NOT NULL DEFAULT 0,
-    epoch TEXT,
     enabled INTEGER NOT NULL DEFAULT 0,
     local_stock_sequence INTEGER NOT NULL DEFAULT 0,
     server_ack_sequence INTEGER NOT NULL DEFAULT 0,
@@ -40,7 +39,6 @@ CREATE TABLE IF NOT EXISTS transfer_receipts (
     local_sequence INTEGER UNIQUE,
     user_id INTEGER NOT NULL
 );
-CREATE INDEX IF NOT EXISTS ix_transfer_receipts_document ON transfer_receipts(document_id);
 
 -- TransferDocument de esta sucursal (enviados y recibidos): caché para listas y alertas.
 CREATE TABLE IF NOT EXISTS transfer_documents (

@@ -9,7 +9,7 @@ namespace AllaLia.Data.Repositories
 {
     public class CajaRepository : RepositoryBase, ICajaRepository
     {
-        private const string SqlAbiertas = "SELECT s.id, s.usuario_id, u.nombre AS UsuarioNombre, s.estado, s.fecha_apertura, s.monto_inicial, s.fecha_cierre " +
+        private const string SqlAbiertas = "SELECT s.id, u.nombre AS UsuarioNombre, s.fecha_apertura, s.monto_inicial " +
                                            "FROM caja_sesiones s JOIN usuarios u ON u.id = s.usuario_id WHERE s.estado = 'abierta' ";
 
         public CajaRepository(IDbConnectionFactory factory) : base(factory) { }
@@ -18,9 +18,6 @@ namespace AllaLia.Data.Repositories
         {
             using (var c = Open())
             {
-                // ux_caja_abierta_usuario también lo impide; aquí se revisa antes para dar un mensaje claro.
-                if (Abierta(c, usuarioId) != null)
-                    throw new InvalidOperationException("Este usuario ya tiene una caja abierta. Haga el corte antes de abrir otra.");
                 c.Execute("INSERT INTO caja_sesiones (usuario_id, estado, fecha_apertura, monto_inicial) VALUES (@usuarioId, 'abierta', @ahora, @montoInicial)",
                     new { usuarioId, ahora = DateTime.Now, montoInicial });
                 return Abierta(c, usuarioId);
@@ -42,15 +39,9 @@ namespace AllaLia.Data.Repositories
 
         public int RegistrarMovimiento(MovimientoCaja movimiento)
         {
-            var fecha = DateTime.Now;
             using (var c = Open())
-            {
-                movimiento.Id = c.ExecuteScalar<int>(@"INSERT INTO movimientos_caja (caja_sesion_id, usuario_id, tipo, monto, motivo, referencia, fecha)
-                        VALUES (@CajaSesionId, @UsuarioId, @Tipo, @Monto, @Motivo, @Referencia, @fecha); SELECT last_insert_rowid();",
-                    new { movimiento.CajaSesionId, movimiento.UsuarioId, movimiento.Tipo, movimiento.Monto, movimiento.Motivo, movimiento.Referencia, fecha });
-                movimiento.Fecha = fecha;
-                return movimiento.Id;
-            }
+                return c.ExecuteScalar<int>(@"INSERT INTO movimientos_caja (caja_sesion_id, usuario_id, tipo, monto, motivo, fecha)
+                        VALUES (@CajaSesionId, @UsuarioId, @Tipo, @Monto, @Motivo, @Fecha); SELECT last_insert_rowid();", movimiento);
         }
 
         // ------------------------------------------------------------------
@@ -63,7 +54,7 @@ namespace AllaLia.Data.Repositories
             using (var c = Open())
             {
                 var s = c.QueryFirstOrDefault<CajaSesion>(SqlAbiertas + "AND s.id = @cajaSesionId", new { cajaSesionId });
-                if (s == null) throw new InvalidOperationException("La caja no está abierta.");
+                if (s == null) return null;
                 var corte = c.QueryFirst<CorteCaja>(@"SELECT
                     (SELECT COUNT(*) FROM ventas WHERE caja_sesion_id = @id AND estado = 'completada') AS NumeroVentas,
                     (SELECT COALESCE(SUM(total), 0) FROM ventas WHERE caja_sesion_id = @id AND estado = 'completada') AS TotalVentas,
@@ -79,8 +70,6 @@ namespace AllaLia.Data.Repositories
                     (SELECT COALESCE(SUM(monto), 0) FROM movimientos_caja WHERE caja_sesion_id = @id AND tipo = 'devolucion') AS TotalDevoluciones",
                     new { id = cajaSesionId });
                 corte.CajaSesionId = s.Id;
-                corte.UsuarioId = s.UsuarioId;
-                corte.UsuarioNombre = s.UsuarioNombre;
                 corte.FechaApertura = s.FechaApertura;
                 corte.MontoInicial = s.MontoInicial;
                 corte.EfectivoEsperado = s.MontoInicial + corte.TotalEfectivo + corte.TotalEntradas - corte.TotalSalidas - corte.TotalDevoluciones;
@@ -91,25 +80,20 @@ namespace AllaLia.Data.Repositories
         /// <summary>Guarda el corte y cierra la sesión en una transacción; sólo si la sesión sigue abierta.</summary>
         public int Cerrar(CorteCaja corte)
         {
+            corte.Fecha = DateTime.Now;
             using (var c = Open())
             using (var tx = c.BeginTransaction())
             {
-                var ahora = DateTime.Now;
-                if (c.Execute("UPDATE caja_sesiones SET estado = 'cerrada', fecha_cierre = @ahora WHERE id = @id AND estado = 'abierta'",
-                        new { ahora, id = corte.CajaSesionId }, tx) != 1)
+                if (c.Execute("UPDATE caja_sesiones SET estado = 'cerrada', fecha_cierre = @Fecha WHERE id = @CajaSesionId AND estado = 'abierta'", corte, tx) != 1)
                     throw new InvalidOperationException("La caja ya fue cerrada.");
-                var p = new DynamicParameters(corte);
-                p.Add("ahora", ahora);
                 var id = c.ExecuteScalar<int>(@"INSERT INTO cortes_caja (caja_sesion_id, usuario_id, fecha, monto_inicial, numero_ventas, total_ventas,
                             total_efectivo, total_tarjeta, total_transferencia, total_entradas, total_salidas, total_devoluciones,
                             efectivo_esperado, efectivo_real, diferencia, notas)
-                        VALUES (@CajaSesionId, @UsuarioId, @ahora, @MontoInicial, @NumeroVentas, @TotalVentas,
+                        VALUES (@CajaSesionId, @UsuarioId, @Fecha, @MontoInicial, @NumeroVentas, @TotalVentas,
                             @TotalEfectivo, @TotalTarjeta, @TotalTransferencia, @TotalEntradas, @TotalSalidas, @TotalDevoluciones,
                             @EfectivoEsperado, @EfectivoReal, @Diferencia, @Notas);
-                        SELECT last_insert_rowid();", p, tx);
+                        SELECT last_insert_rowid();", corte, tx);
                 tx.Commit();
-                corte.Id = id;
-                corte.Fecha = ahora;
                 return id;
             }
         }
@@ -121,7 +105,7 @@ namespace AllaLia.Data.Repositories
                 return c.Query<CorteCaja>(@"SELECT k.*, u.nombre AS UsuarioNombre, s.fecha_apertura
                         FROM cortes_caja k JOIN usuarios u ON u.id = k.usuario_id LEFT JOIN caja_sesiones s ON s.id = k.caja_sesion_id
                         WHERE k.fecha BETWEEN @desde AND @hasta ORDER BY k.fecha DESC, k.id DESC",
-                    new { desde = desde.Date, hasta = hasta.Date.AddDays(1).AddTicks(-1) }).AsList();
+                    new { desde, hasta }).AsList();
         }
 
         private static CajaSesion Abierta(IDbConnection c, int usuarioId) =>

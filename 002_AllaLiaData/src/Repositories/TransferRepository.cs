@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Text;
 using Dapper;
 using Kodomo.Access;
@@ -16,7 +16,7 @@ namespace AllaLia.Data.Repositories
     /// Local transfer state, outbox and receipts (tables in transfers-schema.sql). Payloads are
     /// stored as JSON together with the lower-case hex SHA-256 of their UTF-8 bytes.
     /// </summary>
-    public sealed partial class TransferRepository : RepositoryBase
+    public sealed class TransferRepository : RepositoryBase
     {
         public TransferRepository(IDbConnectionFactory factory) : base(factory) { }
 
@@ -26,17 +26,9 @@ namespace AllaLia.Data.Repositories
         /// </summary>
         public static T Decode<T>(string payload, string payloadHash)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(payload ?? "");
-            string hash;
-            using (var sha = SHA256.Create())
-            {
-                var sb = new StringBuilder(64);
-                foreach (byte b in sha.ComputeHash(bytes)) sb.Append(b.ToString("x2"));
-                hash = sb.ToString();
-            }
-            if (payload == null || hash != payloadHash)
+            if (payload == null || AccessTokens.Hash(payload) != payloadHash)
                 throw new InvalidDataException("El contenido guardado del traspaso no coincide con su huella; no se usará.");
-            using (var ms = new MemoryStream(bytes))
+            using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(payload)))
                 return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
         }
 
@@ -69,12 +61,6 @@ namespace AllaLia.Data.Repositories
                               account_id = excluded.account_id, business_id = excluded.business_id, branch_id = excluded.branch_id,
                               database_id = excluded.database_id, device_id = excluded.device_id, generation = excluded.generation,
                               enabled = 1, blocked_reason = NULL", x);
-        }
-
-        public TransferOutboxEntry Operacion(string operationId)
-        {
-            using (var c = Open())
-                return c.QueryFirstOrDefault<TransferOutboxEntry>("SELECT * FROM transfer_outbox WHERE operation_id = @operationId", new { operationId });
         }
 
         /// <summary>Entries the server has not acknowledged yet, in the order they were recorded.</summary>
@@ -121,13 +107,11 @@ namespace AllaLia.Data.Repositories
                 {
                     int? id = c.ExecuteScalar<int?>("SELECT id FROM productos WHERE clave = @codigo OR codigo_barras = @codigo ORDER BY activo DESC, id LIMIT 1", new { codigo }, tx);
                     if (id == null) throw new InvalidOperationException("No hay un producto con la clave o código " + codigo + " en esta sucursal. Dalo de alta con ese código y vuelve a intentar.");
-                    decimal resultante = c.ExecuteScalar<decimal>("SELECT existencia FROM productos WHERE id = @id", new { id }, tx) + cantidad;
-                    if (resultante < 0) throw new InvalidOperationException("No hay existencia suficiente de " + codigo + ".");
-                    c.Execute("UPDATE productos SET existencia = @resultante, fecha_modificacion = @fecha WHERE id = @id", new { resultante, fecha, id }, tx);
-                    c.Execute(@"INSERT INTO inventario_movimientos (producto_id, tipo, cantidad, existencia_resultante, motivo, referencia, usuario_id, fecha)
-                                VALUES (@id, @tipo, @cantidad, @resultante, @motivo, @referencia, @usuarioId, @fecha)",
-                              new { id, tipo = cantidad < 0 ? "traspaso_salida" : "traspaso_entrada", cantidad, resultante, fecha, usuarioId, referencia = doc.Id,
-                                    motivo = cantidad < 0 ? (doc.ReturnOfTransferId == null ? "Traspaso enviado" : "Devolución de traspaso") : "Traspaso recibido" }, tx);
+                    // Throwing here also undoes the move, because the transaction is never committed.
+                    if (VentaRepository.MoverStock(c, tx, id.Value, cantidad, cantidad < 0 ? "traspaso_salida" : "traspaso_entrada",
+                            cantidad < 0 ? (doc.ReturnOfTransferId == null ? "Traspaso enviado" : "Devolución de traspaso") : "Traspaso recibido",
+                            doc.Id, usuarioId, fecha) < 0)
+                        throw new InvalidOperationException("No hay existencia suficiente de " + codigo + ".");
                 }
                 if (recibo != null)
                     c.Execute(@"INSERT INTO transfer_receipts (id, document_id, payload, payload_hash, phase, local_sequence, user_id)
@@ -183,7 +167,7 @@ namespace AllaLia.Data.Repositories
                     .Select(d => Decode<TransferDocument>(d.Payload, d.PayloadHash)).ToList();
         }
 
-        static void Guardar(System.Data.IDbConnection c, System.Data.IDbTransaction tx, TransferDocument doc)
+        static void Guardar(IDbConnection c, IDbTransaction tx, TransferDocument doc)
         {
             string payload = Encode(doc, out string hash);
             c.Execute(@"INSERT INTO transfer_documents (id, payload, payload_hash) VALUES (@id, @payload, @hash)

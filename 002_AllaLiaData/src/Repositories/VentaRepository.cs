@@ -47,17 +47,14 @@ namespace AllaLia.Data.Repositories
                         SELECT last_insert_rowid();",
                     new { folio, ahora, venta.UsuarioId, venta.CajaSesionId, venta.Subtotal, venta.Descuento, venta.Impuesto, venta.Total, venta.Cambio }, tx);
 
+                // Servicios y productos comunes llegan sin producto (la FK está activa) y no mueven inventario.
                 foreach (var d in venta.Detalles)
                 {
-                    // Servicios y productos comunes van sin producto (la FK está activa) y sin costo.
-                    int? productoId = d.ProductoId > 0 ? d.ProductoId : null;
-                    d.CostoUnitario = productoId.HasValue
-                        ? c.ExecuteScalar<decimal>("SELECT costo FROM productos WHERE id = @productoId", new { productoId }, tx) : 0m;
                     c.Execute(@"INSERT INTO detalle_ventas (venta_id, producto_id, descripcion, cantidad, precio_unitario, descuento, subtotal, costo_unitario)
-                                VALUES (@id, @productoId, @Descripcion, @Cantidad, @PrecioUnitario, @Descuento, @Subtotal, @CostoUnitario)",
-                        new { id, productoId, d.Descripcion, d.Cantidad, d.PrecioUnitario, d.Descuento, d.Subtotal, d.CostoUnitario }, tx);
-                    if (productoId.HasValue)
-                        MoverStock(c, tx, productoId.Value, -d.Cantidad, "venta", "Venta", folio, venta.UsuarioId, ahora);
+                                VALUES (@id, @ProductoId, @Descripcion, @Cantidad, @PrecioUnitario, @Descuento, @Subtotal, @CostoUnitario)",
+                        new { id, d.ProductoId, d.Descripcion, d.Cantidad, d.PrecioUnitario, d.Descuento, d.Subtotal, d.CostoUnitario }, tx);
+                    if (d.ProductoId.HasValue)
+                        MoverStock(c, tx, d.ProductoId.Value, -d.Cantidad, "venta", "Venta", folio, venta.UsuarioId, ahora);
                 }
 
                 // El efectivo se guarda tal como se recibió; el cambio queda en ventas.cambio.
@@ -76,7 +73,6 @@ namespace AllaLia.Data.Repositories
                 venta.Id = id;
                 venta.Folio = folio;
                 venta.Fecha = ahora;
-                venta.Estado = "completada";
                 return venta;
             }
         }
@@ -86,12 +82,11 @@ namespace AllaLia.Data.Repositories
             using (var c = Open())
             {
                 var venta = c.QueryFirstOrDefault<Venta>(
-                    @"SELECT v.id, v.folio, v.fecha, v.usuario_id, u.nombre AS UsuarioNombre, v.caja_sesion_id, v.subtotal, v.descuento,
-                             v.impuesto, v.total, v.cambio, v.estado, v.motivo_cancelacion
+                    @"SELECT v.id, v.folio, v.fecha, u.nombre AS UsuarioNombre, v.subtotal, v.descuento, v.impuesto, v.total, v.cambio, v.estado
                       FROM ventas v LEFT JOIN usuarios u ON u.id = v.usuario_id WHERE v.id = @id", new { id });
                 if (venta == null) return null;
                 venta.Detalles = c.Query<DetalleVenta>(
-                    @"SELECT id, venta_id, producto_id, descripcion, cantidad, precio_unitario, descuento, subtotal, costo_unitario
+                    @"SELECT descripcion, cantidad, precio_unitario, descuento, subtotal
                       FROM detalle_ventas WHERE venta_id = @id ORDER BY id", new { id }).AsList();
                 venta.Pagos = Pagos(c, null, id).Select(p => new PagoInput(
                     (MetodoPago)Enum.Parse(typeof(MetodoPago), p.Metodo, true), p.Monto)).ToList();
@@ -215,7 +210,7 @@ namespace AllaLia.Data.Repositories
         {
             using (var c = Open())
                 return c.Query<VentaResumen>(SqlResumen + "v.fecha BETWEEN @desde AND @hasta ORDER BY v.fecha DESC, v.id DESC",
-                    new { desde = desde.Date, hasta = hasta.Date.AddDays(1).AddTicks(-1) }).AsList();
+                    new { desde, hasta }).AsList();
         }
 
         // ------------------------------------------------------------------
@@ -224,8 +219,11 @@ namespace AllaLia.Data.Repositories
         private static string Config(IDbConnection c, IDbTransaction tx, string clave) =>
             c.ExecuteScalar<string>("SELECT valor FROM configuracion WHERE clave = @clave", new { clave }, tx);
 
-        /// <summary>Suma cantidad (con signo) a la existencia y deja el movimiento de inventario, como CompraRepository.</summary>
-        private static void MoverStock(IDbConnection c, IDbTransaction tx, int productoId, decimal cantidad, string tipo,
+        /// <summary>
+        /// Suma cantidad (con signo) a la existencia y deja el movimiento de inventario, como CompraRepository.
+        /// Devuelve la existencia resultante (TransferRepository la usa para no dejarla en negativo).
+        /// </summary>
+        internal static decimal MoverStock(IDbConnection c, IDbTransaction tx, int productoId, decimal cantidad, string tipo,
             string motivo, string referencia, int usuarioId, DateTime ahora)
         {
             var nueva = c.ExecuteScalar<decimal>("SELECT existencia FROM productos WHERE id = @productoId", new { productoId }, tx) + cantidad;
@@ -234,6 +232,7 @@ namespace AllaLia.Data.Repositories
             c.Execute(@"INSERT INTO inventario_movimientos (producto_id, tipo, cantidad, existencia_resultante, motivo, referencia, usuario_id, fecha)
                         VALUES (@productoId, @tipo, @cantidad, @nueva, @motivo, @referencia, @usuarioId, @ahora)",
                 new { productoId, tipo, cantidad, nueva, motivo, referencia, usuarioId, ahora }, tx);
+            return nueva;
         }
 
         private static List<Pago> Pagos(IDbConnection c, IDbTransaction tx, int ventaId) =>

@@ -15,18 +15,18 @@ namespace AllaLia.Services
     /// </summary>
     public abstract class ClienteServicio : IDisposable
     {
-        public const string HostPredeterminado = "https://servicios-pos.example/";
+        const string HostPredeterminado = "https://servicios-pos.example/";
         readonly HttpClient http;
-        public string BaseUrl { get; }
+        readonly string baseUrl;
 
         protected ClienteServicio(string baseUrl, HttpMessageHandler handler = null)
         {
-            BaseUrl = Resolver(baseUrl);
+            this.baseUrl = Resolver(baseUrl);
             http = handler == null ? new HttpClient() : new HttpClient(handler);
             http.Timeout = TimeSpan.FromSeconds(30);
         }
 
-        public static string Resolver(string url)
+        static string Resolver(string url)
         {
             string host = Environment.GetEnvironmentVariable("ALLALIA_SERVICIOS_URL");
             if (string.IsNullOrWhiteSpace(host) || !url.StartsWith(HostPredeterminado, StringComparison.Ordinal)) return url;
@@ -36,7 +36,7 @@ namespace AllaLia.Services
         /// <summary>POST (or GET with a null body) of JSON; a status other than 2xx throws with the server's message.</summary>
         protected async Task<TRespuesta> Enviar<TRespuesta>(string ruta, object cuerpo, string token = null, CancellationToken cancelacion = default)
         {
-            using (var req = new HttpRequestMessage(cuerpo == null ? HttpMethod.Get : HttpMethod.Post, BaseUrl + ruta))
+            using (var req = new HttpRequestMessage(cuerpo == null ? HttpMethod.Get : HttpMethod.Post, baseUrl + ruta))
             {
                 if (cuerpo != null) req.Content = new StringContent(Json(cuerpo), Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(token)) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);

@@ -112,7 +112,6 @@ namespace AllaLia.Services
         public async Task<CloudState> BindAsync(string owner, string authority, string mode, string business, string branch)
         {
             if (mode != "existing" && mode != "new-business" && mode != "new-branch") throw new ArgumentException("Elige cómo conectar esta sucursal.");
-            if (string.IsNullOrEmpty(owner) || string.IsNullOrEmpty(authority)) throw new InvalidOperationException("Verifica primero el correo del dueño.");
             business = (business ?? "").Trim(); branch = (branch ?? "").Trim();
             if (business.Length == 0 || branch.Length == 0 || business.Length > 150 || branch.Length > 100)
                 throw new ArgumentException(mode == "existing" ? "Elige la sucursal." : "Escribe el nombre del negocio y el de la sucursal (máximo 100 caracteres).");

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace AllaLia.Services
@@ -58,7 +57,7 @@ namespace AllaLia.Services
 
     public sealed class EmailAccessClient : ClienteServicio
     {
-        public EmailAccessClient(string baseUrl, HttpMessageHandler handler = null) : base(baseUrl, handler) { }
+        public EmailAccessClient(string baseUrl) : base(baseUrl) { }
 
         public Task<AccessStartReply> StartAsync(AccessStartRequest request) => Enviar<AccessStartReply>("verificaciones", request);
         public Task<AccessGrant> ConfirmAsync(AccessConfirmRequest request) => Enviar<AccessGrant>("verificaciones/confirmar", request);

@@ -6,6 +6,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AllaLia.Core.Interfaces;
+using AllaLia.Core.Models;
+using Dapper;
 
 namespace AllaLia.Services
 {
@@ -70,7 +72,7 @@ namespace AllaLia.Services
         internal void Autorizar()
         {
             var u = session.UsuarioActual;
-            if (u == null || !auth.ObtenerPermisos(u.Id).Contains("configuracion.editar"))
+            if (u == null || !auth.ObtenerPermisos(u.Id).Contains(Permisos.ConfiguracionEditar))
                 throw new InvalidOperationException("Tu usuario no puede vincular la cuenta del negocio.");
         }
 
@@ -114,8 +116,8 @@ namespace AllaLia.Services
         internal void Notify(AccessGrant g, string kind, string subject, string text)
         {
             var n = new AccessNotice { Id = Guid.NewGuid().ToString("N"), OwnerId = g.OwnerId, Authority = g.Authority, Subject = subject, Text = text };
-            Ejecutar("INSERT INTO email_access_outbox(id, kind, payload, created) VALUES(@id, @kind, @payload, @created)",
-                ("@id", n.Id), ("@kind", kind), ("@payload", ClienteServicio.Json(n)), ("@created", DateTime.Now));
+            Ejecutar("INSERT INTO email_access_outbox(id, kind, payload, created) VALUES(@Id, @kind, @payload, @created)",
+                new { n.Id, kind, payload = ClienteServicio.Json(n), created = DateTime.Now });
         }
 
         /// <summary>
@@ -129,22 +131,18 @@ namespace AllaLia.Services
             {
                 try
                 {
-                    var filas = new List<KeyValuePair<string, string>>();
+                    List<(string Id, string Payload)> filas;
                     using (var cn = factory.CreateOpenConnection())
-                    using (var q = cn.CreateCommand())
-                    {
-                        q.CommandText = "SELECT id, payload FROM email_access_outbox ORDER BY attempts, created LIMIT 20";
-                        using (var r = q.ExecuteReader()) while (r.Read()) filas.Add(new KeyValuePair<string, string>(r.GetString(0), r.GetString(1)));
-                    }
+                        filas = cn.Query<(string Id, string Payload)>("SELECT id, payload FROM email_access_outbox ORDER BY attempts, created LIMIT 20").AsList();
                     foreach (var f in filas)
                     {
-                        try { await client.NotifyAsync(ClienteServicio.Leer<AccessNotice>(f.Value)).ConfigureAwait(false); }
+                        try { await client.NotifyAsync(ClienteServicio.Leer<AccessNotice>(f.Payload)).ConfigureAwait(false); }
                         catch (Exception)
                         {
-                            Ejecutar("UPDATE email_access_outbox SET attempts = attempts + 1 WHERE id = @id", ("@id", f.Key));
+                            Ejecutar("UPDATE email_access_outbox SET attempts = attempts + 1 WHERE id = @Id", new { f.Id });
                             break;
                         }
-                        Ejecutar("DELETE FROM email_access_outbox WHERE id = @id", ("@id", f.Key));
+                        Ejecutar("DELETE FROM email_access_outbox WHERE id = @Id", new { f.Id });
                     }
                 }
                 catch (Exception) { } // Sin red o sin base: la siguiente ronda reintenta.
@@ -152,18 +150,9 @@ namespace AllaLia.Services
             });
         }
 
-        void Ejecutar(string sql, params (string nombre, object valor)[] parametros)
+        void Ejecutar(string sql, object parametros)
         {
-            using (var cn = factory.CreateOpenConnection())
-            using (var q = cn.CreateCommand())
-            {
-                q.CommandText = sql;
-                foreach (var (nombre, valor) in parametros)
-                {
-                    var p = q.CreateParameter(); p.ParameterName = nombre; p.Value = valor ?? DBNull.Value; q.Parameters.Add(p);
-                }
-                q.ExecuteNonQuery();
-            }
+            using (var cn = factory.CreateOpenConnection()) cn.Execute(sql, parametros);
         }
 
         string NoVacio(string clave) { string v = config.Get(clave, ""); return v.Length == 0 ? null : v; }

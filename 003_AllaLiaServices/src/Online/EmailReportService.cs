@@ -84,7 +84,7 @@ namespace AllaLia.Services
         /// Hace de este equipo el emisor de informes para el correo ya verificado: crea la identidad, la
         /// registra en el servicio y guarda las preferencias. nube es la sucursal en la nube, si la hay.
         /// </summary>
-        public async Task EnableAsync(string email, string branch, bool cuts, bool daily, bool weekly, bool alerts, int hour, CloudBranch nube = null)
+        public async Task EnableAsync(string email, string branch, bool cuts, bool daily, bool weekly, bool alerts, int hour, CloudBranch nube)
         {
             // Las mismas reglas del borrador: correo normalizado y sucursal de 1 a 100 caracteres.
             var datos = new EmailReportSetupDraft(email, branch);

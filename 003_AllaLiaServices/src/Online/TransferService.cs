@@ -45,7 +45,6 @@ namespace AllaLia.Services
     /// <summary>
     /// Transfers of stock between the branches of a business. Every action applies at once to the
     /// local stock and goes to the outbox; TickAsync pushes the outbox and pulls the documents.
-    /// An action given an operation id it already recorded returns its document without applying it again.
     /// </summary>
     public sealed class TransferService
     {
@@ -67,8 +66,6 @@ namespace AllaLia.Services
         /// <summary>Called once the owner's account is confirmed: the server registers this branch for transfers.</summary>
         public async Task HabilitarDesdeCuentaAsync(string owner, string authority)
         {
-            if (string.IsNullOrWhiteSpace(owner) || string.IsNullOrWhiteSpace(authority))
-                throw new ArgumentException("Confirma la cuenta del dueño para activar los traspasos.");
             var c = Conexion();
             await _client.Habilitar(c.DeviceToken, new TransferEnableRequest { Context = c.Context, Owner = owner, Authority = authority }).ConfigureAwait(false);
             _repo.Habilitar(c.Context);
@@ -108,37 +105,32 @@ namespace AllaLia.Services
             return _repo.Documentos().OrderByDescending(d => d.CreatedUtc, StringComparer.Ordinal).ToList();
         }
 
-        public List<TransferAlert> Alertas(int horas = 24)
+        public List<TransferAlert> Alertas()
         {
             var e = _repo.Estado();
-            return e.Enabled ? TransferAlerts.Build(_repo.Documentos(), e.BusinessId, e.BranchId, DateTimeOffset.UtcNow, horas) : new List<TransferAlert>();
+            return e.Enabled ? TransferAlerts.Build(_repo.Documentos(), e.BusinessId, e.BranchId, DateTimeOffset.UtcNow) : new List<TransferAlert>();
         }
 
         /// <summary>Sends products (id → quantity) to another branch; their stock leaves at once. Returns the document id.</summary>
-        public string Enviar(string sucursalDestino, IDictionary<int, decimal> cantidades, string operacion = null)
+        public string Enviar(string sucursalDestino, IDictionary<int, decimal> cantidades)
         {
             Exigir(Permisos.TraspasosEnviar);
             var e = Habilitado();
             if (string.IsNullOrWhiteSpace(sucursalDestino) || sucursalDestino == e.BranchId) throw new ArgumentException("Elige la sucursal que recibe.");
             if (cantidades == null || cantidades.Count == 0 || cantidades.Values.Any(q => q <= 0)) throw new ArgumentException("Agrega productos con cantidad mayor a cero.");
-            string solicitud = sucursalDestino + "|" + Texto(cantidades.Select(x => x.Key.ToString(CultureInfo.InvariantCulture)), cantidades.Values);
-            var previa = Previa(operacion, "enviar", solicitud);
-            if (previa != null) return previa.DocumentId;
             var lineas = cantidades.Select(x => _repo.Linea(x.Key, x.Value)
                 ?? throw new ArgumentException("Un producto ya no está activo o no tiene clave ni código de barras.")).ToList();
-            return Salida(operacion, "enviar", solicitud, e, sucursalDestino, null, lineas);
+            return Salida("enviar", e, sucursalDestino, null, lineas);
         }
 
         /// <summary>
         /// Receives a transfer sent to this branch: quantities by product code, or everything still
         /// pending when null. The stock enters at once; a partial receipt leaves it 'recibido_parcial'.
         /// </summary>
-        public void Recibir(string documentoId, IDictionary<string, decimal> recibido = null, string operacion = null)
+        public void Recibir(string documentoId, IDictionary<string, decimal> recibido = null)
         {
             Exigir(Permisos.TraspasosRecibir);
             var e = Habilitado();
-            string solicitud = documentoId + "|" + (recibido == null ? "todo" : Texto(recibido.Keys, recibido.Values));
-            if (Previa(operacion, "recibir", solicitud) != null) return;
             var doc = _repo.Documentos().FirstOrDefault(d => d.Id == documentoId);
             if (doc == null || doc.ToBranchId != e.BranchId || (doc.Status != "en_transito" && doc.Status != "recibido_parcial"))
                 throw new InvalidOperationException("Este traspaso no está pendiente de recibir en esta sucursal.");
@@ -155,21 +147,18 @@ namespace AllaLia.Services
             if (lineas.Count == 0) throw new ArgumentException("Captura al menos una cantidad recibida.");
             doc.Status = doc.Lines.All(l => l.ReceivedQuantity >= l.Quantity) ? "recibido" : "recibido_parcial";
             var req = new TransferReceiptRequest { DocumentId = doc.Id, ReceiptId = Guid.NewGuid().ToString("N"), Lines = lineas };
-            var op = Operacion(operacion, "recibir", solicitud, req, doc.Id, req.ReceiptId);
+            var op = Operacion("recibir", req, doc.Id, req.ReceiptId);
             _repo.Registrar(op, doc, new TransferLocalReceipt { Id = req.ReceiptId, DocumentId = doc.Id, Payload = op.Payload, PayloadHash = op.PayloadHash,
                 Phase = "pendiente", UserId = _session.UsuarioActual.Id }, _session.UsuarioActual.Id);
             Despertar();
         }
 
         /// <summary>Returns received products (code → quantity) to the branch that sent them, as a new document. Returns its id.</summary>
-        public string Devolver(string documentoId, IDictionary<string, decimal> cantidades, string operacion = null)
+        public string Devolver(string documentoId, IDictionary<string, decimal> cantidades)
         {
             Exigir(Permisos.TraspasosDevolver);
             var e = Habilitado();
             if (cantidades == null || cantidades.Count == 0 || cantidades.Values.Any(q => q <= 0)) throw new ArgumentException("Captura cantidades mayores a cero para devolver.");
-            string solicitud = documentoId + "|" + Texto(cantidades.Keys, cantidades.Values);
-            var previa = Previa(operacion, "devolver", solicitud);
-            if (previa != null) return previa.DocumentId;
             var docs = _repo.Documentos();
             var original = docs.FirstOrDefault(d => d.Id == documentoId);
             if (original == null || original.ToBranchId != e.BranchId) throw new InvalidOperationException("Solo se devuelve lo recibido de un traspaso que llegó a esta sucursal.");
@@ -181,38 +170,28 @@ namespace AllaLia.Services
                 if (devuelto + x.Value > l.ReceivedQuantity) throw new ArgumentException("De " + l.ProductName + " solo puedes devolver lo recibido.");
                 lineas.Add(new TransferLine { ProductCode = l.ProductCode, ProductName = l.ProductName, Quantity = x.Value });
             }
-            return Salida(operacion, "devolver", solicitud, e, original.FromBranchId, original.Id, lineas);
+            return Salida("devolver", e, original.FromBranchId, original.Id, lineas);
         }
 
-        private string Salida(string operacion, string tipo, string solicitud, TransferLocalState e, string destino, string devolucionDe, List<TransferLine> lineas)
+        private string Salida(string tipo, TransferLocalState e, string destino, string devolucionDe, List<TransferLine> lineas)
         {
             var doc = new TransferDocument
             {
                 Id = Guid.NewGuid().ToString("N"), BusinessId = e.BusinessId, FromBranchId = e.BranchId, ToBranchId = destino, Status = "pending_send",
                 ReturnOfTransferId = devolucionDe, CreatedUtc = DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture), Lines = lineas
             };
-            _repo.Registrar(Operacion(operacion, tipo, solicitud, doc, doc.Id, null), doc, null, _session.UsuarioActual.Id);
+            _repo.Registrar(Operacion(tipo, doc, doc.Id, null), doc, null, _session.UsuarioActual.Id);
             Despertar();
             return doc.Id;
         }
 
-        private TransferOutboxEntry Operacion<T>(string id, string tipo, string solicitud, T payload, string documento, string recibo)
+        // The server applies each operation id once; a resent entry carries the same RequestHash.
+        private static TransferOutboxEntry Operacion<T>(string tipo, T payload, string documento, string recibo)
         {
             string json = TransferRepository.Encode(payload, out string hash);
-            return new TransferOutboxEntry { OperationId = id ?? Guid.NewGuid().ToString("N"), OperationType = tipo, DocumentId = documento, ReceiptId = recibo,
-                Payload = json, PayloadHash = hash, RequestHash = AccessTokens.Hash(tipo + "|" + solicitud) };
+            return new TransferOutboxEntry { OperationId = Guid.NewGuid().ToString("N"), OperationType = tipo, DocumentId = documento, ReceiptId = recibo,
+                Payload = json, PayloadHash = hash, RequestHash = AccessTokens.Hash(tipo + "|" + hash) };
         }
-
-        // The entry already recorded with this operation id; the same id with other data is refused.
-        private TransferOutboxEntry Previa(string operacion, string tipo, string solicitud)
-        {
-            var p = operacion == null ? null : _repo.Operacion(operacion);
-            if (p != null && p.RequestHash != AccessTokens.Hash(tipo + "|" + solicitud)) throw new InvalidOperationException("Esta operación ya se registró con otros datos.");
-            return p;
-        }
-
-        private static string Texto(IEnumerable<string> claves, IEnumerable<decimal> cantidades) =>
-            string.Join(";", claves.Zip(cantidades, (k, q) => k + "=" + q.ToString(CultureInfo.InvariantCulture)));
 
         private void Exigir(string permiso)
         {

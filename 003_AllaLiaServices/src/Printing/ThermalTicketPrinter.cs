@@ -13,6 +13,7 @@ using AllaLia.Core.Dtos;
 using AllaLia.Core.Enums;
 using AllaLia.Core.Interfaces;
 using AllaLia.Core.Models;
+using AllaLia.Reports;
 
 namespace AllaLia.Printing
 {
@@ -31,11 +32,9 @@ namespace AllaLia.Printing
             if (data == null) throw new ArgumentNullException("data");
             var ms = new MemoryStream();
             ms.Write(new byte[] { 0x1B, 0x40 }, 0, 2);                        // ESC @: reinicia la impresora
-            byte[] logo = data.LogoRaster != null && data.LogoRaster.Length > 0 ? data.LogoRaster : RasterizarLogo(data.LogoPng, Puntos(data));
+            byte[] logo = data.LogoRaster ?? RasterizarLogo(data.LogoPng, data.AnchoMm >= 80 ? 576 : 384);
             if (logo != null)
             {
-                // Un raster sin encabezado se toma a todo el ancho del papel.
-                if (logo.Length < 3 || logo[0] != 0x1D || logo[1] != 0x76 || logo[2] != 0x30) logo = GsV0(logo, Puntos(data) / 8, logo.Length / (Puntos(data) / 8));
                 ms.Write(new byte[] { 0x1B, 0x61, 1 }, 0, 3);                 // ESC a 1: centrado
                 ms.Write(logo, 0, logo.Length);
                 ms.Write(new byte[] { 0x1B, 0x61, 0 }, 0, 3);
@@ -76,8 +75,10 @@ namespace AllaLia.Printing
             int w = d.AnchoMm >= 80 ? 48 : 32;
             var r = new List<string>();
             string sep = new string('-', w);
-            string Dinero(decimal v) => (v < 0 ? "-" : "") + (d.Moneda ?? "$") + Math.Abs(v).ToString("#,##0.00", CultureInfo.InvariantCulture);
-            void Centro(string s) { foreach (string p in Cortar(s, w)) r.Add(new string(' ', (w - p.Length) / 2) + p); }
+            string Dinero(decimal v) => Formato.Dinero(v, d.Moneda);
+            // Los renglones vacíos no se imprimen.
+            IEnumerable<string> Cortar(string s) => Formato.Partir(s, p => p.Length <= w).Where(p => p.Length > 0);
+            void Centro(string s) { foreach (string p in Cortar(s)) r.Add(new string(' ', (w - p.Length) / 2) + p); }
             void Par(string izq, string der)
             {
                 if (izq.Length > w - der.Length - 1) izq = izq.Substring(0, Math.Max(0, w - der.Length - 1));
@@ -96,8 +97,8 @@ namespace AllaLia.Printing
             r.Add(sep);
             foreach (DetalleVenta l in d.Lineas ?? new List<DetalleVenta>())
             {
-                foreach (string p in Cortar(l.Descripcion, w)) r.Add(p);
-                Par("  " + l.Cantidad.ToString("0.###", CultureInfo.InvariantCulture) + " x " + Dinero(l.PrecioUnitario), Dinero(l.Subtotal));
+                foreach (string p in Cortar(l.Descripcion)) r.Add(p);
+                Par("  " + Formato.Cantidad(l.Cantidad) + " x " + Dinero(l.PrecioUnitario), Dinero(l.Subtotal));
                 if (l.Descuento > 0) Par("  Descuento", Dinero(-l.Descuento));
             }
             r.Add(sep);
@@ -113,30 +114,6 @@ namespace AllaLia.Printing
             if (!string.IsNullOrWhiteSpace(d.Mensaje)) { r.Add(""); Centro(d.Mensaje); }
             return r;
         }
-
-        // Parte un texto en renglones de hasta w columnas, por palabras (las muy largas se cortan).
-        private static IEnumerable<string> Cortar(string s, int w)
-        {
-            if (string.IsNullOrWhiteSpace(s)) yield break;
-            foreach (string parrafo in s.Replace("\r", "").Split('\n'))
-            {
-                string linea = "";
-                foreach (string palabra in parrafo.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    string resto = palabra;
-                    while (resto.Length > 0)
-                    {
-                        string cand = linea.Length == 0 ? resto : linea + " " + resto;
-                        if (cand.Length <= w) { linea = cand; resto = ""; }
-                        else if (linea.Length > 0) { yield return linea; linea = ""; }
-                        else { yield return resto.Substring(0, w); resto = resto.Substring(w); }
-                    }
-                }
-                if (linea.Length > 0) yield return linea;
-            }
-        }
-
-        private static int Puntos(TicketData d) => d.AnchoMm >= 80 ? 576 : 384;
 
         // PNG en base64 a GS v 0 de 1 bit: ancho del papel, logo centrado y a lo más medio ancho de alto.
         public static byte[] RasterizarLogo(string png, int puntos)
@@ -157,26 +134,19 @@ namespace AllaLia.Printing
                             g.DrawImage(src, (puntos - lw) / 2, 0, lw, alto);
                         }
                         int bw = puntos / 8;
-                        var datos = new byte[bw * alto];
+                        var datos = new byte[8 + bw * alto];
+                        new byte[] { 0x1D, 0x76, 0x30, 0, (byte)bw, (byte)(bw >> 8), (byte)alto, (byte)(alto >> 8) }.CopyTo(datos, 0);
                         for (int y = 0; y < alto; y++)
                             for (int x = 0; x < puntos; x++)
                             {
                                 Color c = bmp.GetPixel(x, y);
-                                if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) datos[y * bw + x / 8] |= (byte)(0x80 >> (x % 8));
+                                if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) datos[8 + y * bw + x / 8] |= (byte)(0x80 >> (x % 8));
                             }
-                        return GsV0(datos, bw, alto);
+                        return datos;
                     }
                 }
             }
             catch (Exception) { return null; }   // un logo ilegible no impide imprimir el ticket
-        }
-
-        private static byte[] GsV0(byte[] datos, int bytesAncho, int alto)
-        {
-            var r = new byte[8 + bytesAncho * alto];
-            new byte[] { 0x1D, 0x76, 0x30, 0, (byte)bytesAncho, (byte)(bytesAncho >> 8), (byte)alto, (byte)(alto >> 8) }.CopyTo(r, 0);
-            Array.Copy(datos, 0, r, 8, bytesAncho * alto);
-            return r;
         }
 
         private static void Enviar(string impresora, byte[] bytes, string documento)

@@ -36,7 +36,7 @@ namespace AllaLia.Reports
             filas.AddRange(rep.Ventas.Select(v => new[] { v.Folio, v.Fecha.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), v.UsuarioNombre, v.Conceptos, D(v.Descuento), D(v.Total), v.Estado }));
             filas.Add(new string[0]);
             filas.Add(new[] { "Producto", "Cantidad vendida", "Importe", "Utilidad estimada" });
-            filas.AddRange(rep.MasVendidos.Select(p => new[] { p.Nombre, p.CantidadVendida.ToString("0.###", CultureInfo.InvariantCulture), D(p.ImporteTotal), D(p.UtilidadEstimada) }));
+            filas.AddRange(rep.MasVendidos.Select(p => new[] { p.Nombre, Formato.Cantidad(p.CantidadVendida), D(p.ImporteTotal), D(p.UtilidadEstimada) }));
             filas.Add(new string[0]);
             filas.Add(new[] { "Usuario", "Ventas", "Total" });
             filas.AddRange(rep.PorUsuario.Select(u => new[] { u.UsuarioNombre, u.NumeroVentas.ToString(CultureInfo.InvariantCulture), D(u.Total) }));

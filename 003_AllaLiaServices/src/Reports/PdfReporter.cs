@@ -26,7 +26,7 @@ namespace AllaLia.Reports
         public static void GenerarReporteVentas(ReporteVentas rep, string negocio, string moneda, string ruta)
         {
             if (rep == null) throw new ArgumentNullException("rep");
-            string M(decimal v) => (moneda ?? "$") + v.ToString("#,##0.00", CultureInfo.InvariantCulture);
+            string M(decimal v) => Formato.Dinero(v, moneda);
             var p = new Paginas();
             p.Texto(Margen, "Reporte de ventas", 16, true);
             p.Renglon(20);
@@ -55,7 +55,7 @@ namespace AllaLia.Reports
                 rep.Ventas.Select(v => new[] { v.Folio, v.Fecha.ToString("dd/MM/yyyy HH:mm"), v.UsuarioNombre, v.Conceptos, M(v.Descuento), M(v.Total) }));
             p.Titulo("Productos más vendidos");
             p.Tabla(new[] { "Producto", "Cantidad", "Importe", "Utilidad estimada" }, new float[] { 270, 80, 95, 95 }, 1,
-                rep.MasVendidos.Select(x => new[] { x.Nombre, x.CantidadVendida.ToString("0.###", CultureInfo.InvariantCulture), M(x.ImporteTotal), M(x.UtilidadEstimada) }));
+                rep.MasVendidos.Select(x => new[] { x.Nombre, Formato.Cantidad(x.CantidadVendida), M(x.ImporteTotal), M(x.UtilidadEstimada) }));
             p.Titulo("Ventas por usuario");
             p.Tabla(new[] { "Usuario", "Ventas", "Total" }, new float[] { 300, 110, 130 }, 1,
                 rep.PorUsuario.Select(u => new[] { u.UsuarioNombre, u.NumeroVentas.ToString(CultureInfo.InvariantCulture), M(u.Total) }));
@@ -72,31 +72,6 @@ namespace AllaLia.Reports
                 total += b >= 32 && b < 127 ? Anchos[b - 32] : 556;
             }
             return total * tam / 1000 * (negrita ? 1.06f : 1f);
-        }
-
-        // Renglones de hasta ancho puntos: respeta saltos de línea y corta por palabras.
-        private static List<string> Partir(string s, float ancho, float tam)
-        {
-            var r = new List<string>();
-            foreach (string parrafo in (s ?? "").Replace("\r", "").Split('\n'))
-            {
-                string linea = "";
-                foreach (string palabra in parrafo.Split(' '))
-                {
-                    string cand = linea.Length == 0 ? palabra : linea + " " + palabra;
-                    if (Medir(cand, tam, false) <= ancho || linea.Length == 0) linea = cand;
-                    else { r.Add(linea); linea = palabra; }
-                    // Una palabra más ancha que la columna se corta a la fuerza.
-                    while (Medir(linea, tam, false) > ancho && linea.Length > 1)
-                    {
-                        int n = linea.Length - 1;
-                        while (n > 1 && Medir(linea.Substring(0, n), tam, false) > ancho) n--;
-                        r.Add(linea.Substring(0, n)); linea = linea.Substring(n);
-                    }
-                }
-                r.Add(linea);
-            }
-            return r;
         }
 
         /// <summary>Páginas en construcción: contenido de cada una y posición vertical actual.</summary>
@@ -157,7 +132,7 @@ namespace AllaLia.Reports
                 foreach (string[] f in filas)
                 {
                     alguna = true;
-                    var celdas = f.Select((c, i) => i >= derechaDesde ? new List<string> { c ?? "" } : Partir(c, anchos[i] - 6, tam)).ToList();
+                    var celdas = f.Select((c, i) => i >= derechaDesde ? new List<string> { c ?? "" } : Formato.Partir(c, t => Medir(t, tam, false) <= anchos[i] - 6)).ToList();
                     int lineas = celdas.Max(c => c.Count);
                     if (Espacio(lineas * interlinea + 4)) Encabezado();
                     float x = Margen;

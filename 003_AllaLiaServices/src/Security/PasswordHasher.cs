@@ -18,34 +18,33 @@ namespace AllaLia.Services.Security
 
         public static void CrearHash(string password, out string hash, out string salt)
         {
-            if (password == null) throw new ArgumentNullException(nameof(password));
-            byte[] s = Aleatorio(16);
+            byte[] s = NuevoSalt();
             salt = Convert.ToBase64String(s);
             hash = Convert.ToBase64String(Derivar(password, s, IteracionesPassword));
         }
 
-        public static bool Verificar(string password, string hash, string salt)
-        {
-            if (password == null || string.IsNullOrEmpty(hash) || string.IsNullOrEmpty(salt)) return false;
-            try { return IgualesTiempoConstante(Derivar(password, Convert.FromBase64String(salt), IteracionesPassword), Convert.FromBase64String(hash)); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException) { return false; }
-        }
+        public static bool Verificar(string password, string hash, string salt) => Coincide(password, salt, hash, IteracionesPassword);
 
         public static string CrearHashAutocontenido(string secreto)
         {
-            if (secreto == null) throw new ArgumentNullException(nameof(secreto));
-            byte[] s = Aleatorio(16);
+            byte[] s = NuevoSalt();
             return Prefijo + "$" + IteracionesPin.ToString(CultureInfo.InvariantCulture) + "$" + Convert.ToBase64String(s)
                 + "$" + Convert.ToBase64String(Derivar(secreto, s, IteracionesPin));
         }
 
         public static bool VerificarAutocontenido(string secreto, string hashAutocontenido)
         {
-            if (secreto == null || string.IsNullOrEmpty(hashAutocontenido)) return false;
-            var partes = hashAutocontenido.Split('$');
+            var partes = (hashAutocontenido ?? "").Split('$');
             int iteraciones;
-            if (partes.Length != 4 || partes[0] != Prefijo || !int.TryParse(partes[1], NumberStyles.None, CultureInfo.InvariantCulture, out iteraciones) || iteraciones < 1) return false;
-            try { return IgualesTiempoConstante(Derivar(secreto, Convert.FromBase64String(partes[2]), iteraciones), Convert.FromBase64String(partes[3])); }
+            return partes.Length == 4 && partes[0] == Prefijo && int.TryParse(partes[1], NumberStyles.None, CultureInfo.InvariantCulture, out iteraciones)
+                && iteraciones >= 1 && Coincide(secreto, partes[2], partes[3], iteraciones);
+        }
+
+        // Un secreto nulo o un salt/hash vacío o que no es Base64 no coincide.
+        private static bool Coincide(string secreto, string salt, string hash, int iteraciones)
+        {
+            if (secreto == null || string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash)) return false;
+            try { return IgualesTiempoConstante(Derivar(secreto, Convert.FromBase64String(salt), iteraciones), Convert.FromBase64String(hash)); }
             catch (Exception e) when (e is FormatException || e is ArgumentException) { return false; }
         }
 
@@ -54,9 +53,9 @@ namespace AllaLia.Services.Security
             using (var k = new Rfc2898DeriveBytes(secreto, salt, iteraciones, HashAlgorithmName.SHA256)) return k.GetBytes(32);
         }
 
-        private static byte[] Aleatorio(int n)
+        private static byte[] NuevoSalt()
         {
-            var b = new byte[n];
+            var b = new byte[16];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
             return b;
         }

@@ -15,7 +15,7 @@ namespace AllaLia.UI.Forms
         private readonly CheckBox _activos, _cortes, _diario, _semanal, _alertas;
         private readonly NumericUpDown _hora;
 
-        /// <summary>flujo null toma el de AppServices; seccion null o "informes".</summary>
+        /// <summary>seccion null o "informes". Quienes la abren pasan flujo null: se usa el de AppServices.</summary>
         public AccountCloudForm(AppServices s, IAccountServicesFlow flujo, string seccion)
         {
             _s = s;
@@ -23,7 +23,7 @@ namespace AllaLia.UI.Forms
             _cuenta = OnlineSettingsSections.Nota(p); _nube = OnlineSettingsSections.Nota(p); _informes = OnlineSettingsSections.Nota(p);
             AccessFormLayout.Button(p, "Cuenta y servicios…", "AbrirCuentaServicios").Click += (a, b) =>
             {
-                using (var f = new AccountServicesForm(_s, flujo ?? _s.CuentaCompartida, false)) f.ShowDialog(this);
+                using (var f = new AccountServicesForm(_s, _s.CuentaCompartida, false)) f.ShowDialog(this);
                 Mostrar();
             };
             if (seccion == "informes")

@@ -10,7 +10,7 @@ namespace AllaLia.UI.Forms
     /// <summary>
     /// Cuenta del dueño: verifica su correo con el enlace (llega del sistema por AccessLinkChannel o se
     /// pega), elige los servicios y cómo se vincula esta sucursal a la nube, y los activa. Empieza con lo
-    /// elegido en el primer inicio (State() ya lo trae).
+    /// elegido en el primer inicio (State() ya lo trae). Quienes la abren pasan primerInicio false.
     /// </summary>
     public class AccountServicesForm : Form
     {
@@ -31,9 +31,7 @@ namespace AllaLia.UI.Forms
             _flujo = flujo;
             var st = flujo.State();
             _elegido = st.Choices;
-            var p = AccessFormLayout.Start(this, "Cuenta y servicios", primerInicio
-                ? "Completa los servicios que elegiste al instalar: verifica el correo del dueño y actívalos."
-                : "Verifica el correo del dueño con el enlace que te enviamos y elige los servicios en línea de esta sucursal.");
+            var p = AccessFormLayout.Start(this, "Cuenta y servicios", "Verifica el correo del dueño con el enlace que te enviamos y elige los servicios en línea de esta sucursal.");
             ClientSize = new Size(520, 700);
             _cuenta = OnlineSettingsSections.Nota(p);
             _correo = AccessFormLayout.Field(p, "Correo del dueño", "CorreoDueno");

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -75,7 +74,7 @@ namespace AllaLia.UI.Forms
 
         private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
+            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

@@ -90,7 +90,6 @@ namespace AllaLia.UI.Forms
             {
                 int usuarioId = _s.Session.UsuarioActual.Id;
                 var corte = _s.Caja.RealizarCorte(_corte.CajaSesionId, usuarioId, contado, _notas.Text);
-                _s.Session.CajaActual = null;
                 _s.Auditoria.Registrar(usuarioId, "caja.corte", "cortes_caja", corte.Id.ToString(), "Esperado " + UiTheme.Money(corte.EfectivoEsperado) + ", contado " + UiTheme.Money(contado) + ", diferencia " + UiTheme.Money(corte.Diferencia));
                 DialogResult = DialogResult.OK; Close();
             }

@@ -33,7 +33,7 @@ namespace AllaLia.UI.Forms
 
             Etiqueta("Buscar vehículo (placa, marca, modelo o cliente)", 16);
             _buscar = new TextBox { Left = 20, Top = 40, Width = 330 }; _buscar.TextChanged += (a, b) => CargarVehiculos(0);
-            var nuevo = new Button { Text = "+ Nuevo vehículo", Left = 360, Top = 36, Width = 160, Height = 32 };
+            var nuevo = new Button { Text = "+ Nuevo vehículo", Left = 360, Top = 36, Width = 160 };
             UiTheme.EstiloBoton(nuevo, UiTheme.Acento); nuevo.Height = 32; nuevo.Click += (a, b) => NuevoVehiculo();
             _vehiculo = new ComboBox { Left = 20, Top = 78, Width = 500, DropDownStyle = ComboBoxStyle.DropDownList };
             _vehiculo.SelectedIndexChanged += (a, b) => CargarServicios();

@@ -33,21 +33,15 @@ namespace AllaLia.UI.Forms
             AccessFormLayout.Add(p, new Label { Text = "Servicios por correo (opcional)", AutoSize = true, Font = UiTheme.FuenteGrande, Margin = new Padding(0, 18, 0, 4) });
             _correo = AccessFormLayout.Field(p, "Tu correo", "Correo");
             _sucursal = AccessFormLayout.Field(p, "Nombre de esta sucursal, por ejemplo Centro", "Sucursal");
-            _recuperacion = Casilla(p, "Recuperar mi contraseña por correo");
-            _nube = Casilla(p, "Respaldo en la nube");
-            _cortes = Casilla(p, "Enviarme cada corte de caja");
-            _diario = Casilla(p, "Resumen diario de ventas");
-            _semanal = Casilla(p, "Resumen semanal de ventas");
-            _alertas = Casilla(p, "Alertas (con algún informe)");
+            _recuperacion = OnlineSettingsSections.Check(p, "Recuperar mi contraseña por correo", false);
+            _nube = OnlineSettingsSections.Check(p, "Respaldo en la nube", false);
+            _cortes = OnlineSettingsSections.Check(p, "Enviarme cada corte de caja", false);
+            _diario = OnlineSettingsSections.Check(p, "Resumen diario de ventas", false);
+            _semanal = OnlineSettingsSections.Check(p, "Resumen semanal de ventas", false);
+            _alertas = OnlineSettingsSections.Check(p, "Alertas (con algún informe)", false);
             AccessFormLayout.Button(p, "Empezar", "Empezar").Click += (a, b) => Completar(true);
             AccessFormLayout.Button(p, "Omitir servicios y empezar", "Omitir").Click += (a, b) => Completar(false);
             _estado = AccessFormLayout.Status(p);
-        }
-
-        private static CheckBox Casilla(TableLayoutPanel p, string texto)
-        {
-            var c = new CheckBox { Text = texto, AutoSize = true, Margin = new Padding(0, 4, 0, 0) };
-            AccessFormLayout.Add(p, c); return c;
         }
 
         private void Completar(bool conServicios)

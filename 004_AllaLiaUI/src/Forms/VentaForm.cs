@@ -18,13 +18,14 @@ namespace AllaLia.UI.Forms
         private readonly List<VentaLinea> _lineas = new List<VentaLinea>();
         // Ticket en espera retomado: al suspender otra vez conserva su número; al cobrarlo se borra.
         private Pendiente _pendiente;
+        // Descuento general del ticket, en importe.
+        private decimal _descuento;
         private TextBox _buscar;
         private DataGridView _grid;
         private Label _lblDetalle, _lblTotal;
 
         /// <summary>El ticket en curso (el carrito).</summary>
         public List<VentaLinea> Lineas { get { return _lineas; } }
-        public decimal DescuentoGeneral { get; private set; }
 
         public VentaForm(AppServices s)
         {
@@ -144,9 +145,9 @@ namespace AllaLia.UI.Forms
         {
             if (_lineas.Count == 0) return;
             if (!PermisoHelper.Asegurar(_s, this, "venta.descuento", "Aplicar descuento")) return;
-            decimal? d = PromptForm.Numero(this, "Descuento", "Descuento general en importe (0 = sin descuento):", DescuentoGeneral);
+            decimal? d = PromptForm.Numero(this, "Descuento", "Descuento general en importe (0 = sin descuento):", _descuento);
             if (d.HasValue && d.Value < 0m) MessageBox.Show("El descuento no puede ser negativo.", "AllaLia");
-            else if (d.HasValue) { DescuentoGeneral = d.Value; Refrescar(); }
+            else if (d.HasValue) { _descuento = d.Value; Refrescar(); }
         }
 
         private void AbrirPendientes()
@@ -178,7 +179,7 @@ namespace AllaLia.UI.Forms
             int id = _s.Pendientes.Guardar(new Pendiente
             {
                 Id = _pendiente?.Id ?? 0, Numero = _pendiente?.Numero ?? 0, Etiqueta = _pendiente?.Etiqueta,
-                UsuarioId = _s.Session.UsuarioActual.Id, DescuentoGeneral = DescuentoGeneral, Lineas = new List<VentaLinea>(_lineas)
+                UsuarioId = _s.Session.UsuarioActual.Id, DescuentoGeneral = _descuento, Lineas = new List<VentaLinea>(_lineas)
             });
             Limpiar();
             return id;
@@ -197,7 +198,7 @@ namespace AllaLia.UI.Forms
                 l.ExistenciaDisponible = l.ProductoId > 0 ? (prod == null ? 0m : prod.Existencia) : 999999m;
                 _lineas.Add(l);
             }
-            DescuentoGeneral = p.DescuentoGeneral; _pendiente = p;
+            _descuento = p.DescuentoGeneral; _pendiente = p;
             Refrescar(0);
         }
 
@@ -208,9 +209,9 @@ namespace AllaLia.UI.Forms
         public Venta Registrar(IList<PagoInput> pagos, out decimal cambio)
         {
             int usuarioId = _s.Session.UsuarioActual.Id;
-            var venta = _s.Ventas.RegistrarVenta(_lineas, pagos, DescuentoGeneral, usuarioId, _s.Session.CajaActual.Id, out cambio);
+            var venta = _s.Ventas.RegistrarVenta(_lineas, pagos, _descuento, usuarioId, _s.Session.CajaActual.Id, out cambio);
             // El carrito se vacía en cuanto la venta existe, para que un error posterior no la cobre dos veces.
-            var pendiente = _pendiente; decimal descuento = DescuentoGeneral;
+            var pendiente = _pendiente; decimal descuento = _descuento;
             Limpiar();
             if (pendiente != null) _s.Pendientes.Eliminar(pendiente.Id);
             if (descuento > 0m) _s.Auditoria.Registrar(usuarioId, "venta.descuento", "ventas", venta.Id.ToString(), venta.Folio + " " + UiTheme.Money(descuento));
@@ -220,7 +221,7 @@ namespace AllaLia.UI.Forms
         private void Cobrar()
         {
             if (_lineas.Count == 0) { MessageBox.Show("Agregue al menos un producto.", "AllaLia"); return; }
-            using (var f = new CobroForm(_s.Ventas.CalcularTotales(_lineas, DescuentoGeneral).Total))
+            using (var f = new CobroForm(_s.Ventas.CalcularTotales(_lineas, _descuento).Total))
             {
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 try
@@ -236,7 +237,7 @@ namespace AllaLia.UI.Forms
             _buscar.Focus();
         }
 
-        private void Limpiar() { _lineas.Clear(); DescuentoGeneral = 0m; _pendiente = null; Refrescar(); }
+        private void Limpiar() { _lineas.Clear(); _descuento = 0m; _pendiente = null; Refrescar(); }
 
         private void Refrescar(int sel = -1)
         {
@@ -245,7 +246,7 @@ namespace AllaLia.UI.Forms
                 _grid.Rows.Add(l.CodigoBarras, l.Nombre + (l.Mayoreo ? "  (mayoreo)" : l.EsPromocion ? "  (promoción)" : ""),
                     l.Cantidad.ToString("0.###"), UiTheme.Money(l.PrecioUnitario), UiTheme.Money(l.Importe));
             if (sel >= 0 && sel < _lineas.Count) _grid.CurrentCell = _grid.Rows[sel].Cells[1];
-            var t = _s.Ventas.CalcularTotales(_lineas, DescuentoGeneral);
+            var t = _s.Ventas.CalcularTotales(_lineas, _descuento);
             _lblDetalle.Text = (_pendiente == null ? "" : "Ticket pendiente #" + _pendiente.Numero + "\n") + "Subtotal: " + UiTheme.Money(t.Subtotal)
                 + "\nDescuento: " + UiTheme.Money(t.Descuento) + "\nImpuestos: " + UiTheme.Money(t.Impuesto);
             _lblTotal.Text = "TOTAL\n" + UiTheme.Money(t.Total);
@@ -253,7 +254,7 @@ namespace AllaLia.UI.Forms
 
         private static Button Boton(string texto, Color color, Action accion, int ancho, int left = 0, int top = 0)
         {
-            var b = new Button { Text = texto, Width = ancho, Left = left, Top = top, Height = 38, Margin = new Padding(4, 0, 4, 0) };
+            var b = new Button { Text = texto, Width = ancho, Left = left, Top = top, Margin = new Padding(4, 0, 4, 0) };
             UiTheme.EstiloBoton(b, color); b.Height = 38;
             b.Click += (a, e) => accion();
             return b;
@@ -261,7 +262,7 @@ namespace AllaLia.UI.Forms
 
         private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
+            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

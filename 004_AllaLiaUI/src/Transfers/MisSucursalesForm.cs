@@ -21,7 +21,6 @@ namespace AllaLia.UI.Transfers
     {
         private readonly TransferWorkspaceAdapter _a;
         private readonly Action<IWin32Window> _abrirCuenta;
-        private readonly bool _avanzado, _esQuioscoLector;
         private readonly Label _estado = TransferUi.Copy("", 10, false);
         private readonly Label _alertas = TransferUi.Copy("", 10, true);
         private readonly ListBox _lista = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
@@ -32,12 +31,13 @@ namespace AllaLia.UI.Transfers
         private bool _listo, _ocupado;
 
         /// <summary>
-        /// abrirCuenta abre Cuenta y sucursales sobre la ventana dada. avanzado agrega la columna con
-        /// el id completo de cada documento; esQuioscoLector pone el cuadro de escaneo primero al enviar.
+        /// abrirCuenta abre Cuenta y sucursales sobre la ventana dada. La pantalla es la que pide
+        /// LavadoForm (avanzado: false, esQuioscoLector: true): sin la columna de id y, al enviar, el
+        /// cuadro de escaneo primero.
         /// </summary>
         public MisSucursalesForm(TransferWorkspaceAdapter adapter, Action<IWin32Window> abrirCuenta, bool avanzado, bool esQuioscoLector)
         {
-            _a = adapter; _abrirCuenta = abrirCuenta; _avanzado = avanzado; _esQuioscoLector = esQuioscoLector;
+            _a = adapter; _abrirCuenta = abrirCuenta;
             TransferUi.Setup(this, "Mis sucursales", 1040, 620);
             FormBorderStyle = FormBorderStyle.Sizable; MaximizeBox = true;
             Construir();
@@ -72,7 +72,6 @@ namespace AllaLia.UI.Transfers
             _grid.Columns.Clear();
             foreach (var (nombre, ancho) in new[] { ("Fecha", 110), ("Movimiento", 130), ("Sucursal", 130), ("Productos", 260), ("Estado", 120), ("Alerta", 200) })
                 _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = nombre, FillWeight = ancho });
-            if (_avanzado) _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Id", FillWeight = 200 });
 
             var izquierda = new Panel { Dock = DockStyle.Left, Width = 210, Padding = new Padding(8) };
             izquierda.Controls.Add(_lista);
@@ -136,11 +135,9 @@ namespace AllaLia.UI.Transfers
             // Rows are added in _datos order, so the row index is the list index.
             foreach (var d in _datos)
             {
-                var fila = new List<object> { Fecha(d.CreatedUtc), Movimiento(d, _sucursalId), Nombre(d.FromBranchId == _sucursalId ? d.ToBranchId : d.FromBranchId),
+                _grid.Rows.Add(Fecha(d.CreatedUtc), Movimiento(d, _sucursalId), Nombre(d.FromBranchId == _sucursalId ? d.ToBranchId : d.FromBranchId),
                     string.Join(", ", (d.Lines ?? new List<TransferLine>()).Select(l => l.ProductName + " ×" + l.Quantity.ToString("0.###"))),
-                    EstadoTexto(d.Status), alertas.FirstOrDefault(x => x.TransferId == d.Id)?.Kind ?? "" };
-                if (_avanzado) fila.Add(d.Id);
-                _grid.Rows.Add(fila.ToArray());
+                    EstadoTexto(d.Status), alertas.FirstOrDefault(x => x.TransferId == d.Id)?.Kind ?? "");
             }
             _alertas.Text = string.Join("\n", alertas.Select(x => "⚠ " + x.Message));
             var bloqueo = _a.Estado().BlockedReason;
@@ -248,7 +245,7 @@ namespace AllaLia.UI.Transfers
                 UiTheme.EstiloGrid(grid);
                 grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Producto", FillWeight = 300 });
                 grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Cantidad", FillWeight = 100 });
-                var aviso = TransferUi.Copy(_esQuioscoLector ? "Escanea cada producto; se suma la cantidad indicada." : "Escribe el código o la clave y pulsa Enter.", 10, false);
+                var aviso = TransferUi.Copy("Escanea cada producto; se suma la cantidad indicada.", 10, false);
                 void Llenar()
                 {
                     grid.Rows.Clear();
@@ -271,8 +268,8 @@ namespace AllaLia.UI.Transfers
                 var filaCodigo = TransferUi.Row();
                 filaCodigo.Controls.AddRange(new Control[] { TransferUi.Copy("Producto", 10, false), codigo, TransferUi.Copy("Cantidad", 10, false), cantidad,
                     TransferUi.Action("Agregar", "AgregarProductoTraspaso", Agregar, 100) });
-                // A kiosk with a reader scans first and picks the branch afterwards.
-                arriba.Controls.AddRange(_esQuioscoLector ? new Control[] { filaCodigo, filaDestino, aviso } : new Control[] { filaDestino, filaCodigo, aviso });
+                // With a reader the product is scanned first and the branch picked afterwards.
+                arriba.Controls.AddRange(new Control[] { filaCodigo, filaDestino, aviso });
 
                 var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(8) };
                 bar.Controls.Add(TransferUi.Action("Quitar", "QuitarProductoTraspaso", () =>
@@ -290,7 +287,7 @@ namespace AllaLia.UI.Transfers
                 cancelar.BackColor = UiTheme.TextoSuave;
                 bar.Controls.Add(cancelar);
                 f.Controls.Add(grid); f.Controls.Add(arriba); f.Controls.Add(bar);
-                f.ActiveControl = _esQuioscoLector ? (Control)codigo : destino;
+                f.ActiveControl = codigo;
                 f.ShowDialog(this);
             }
             if (enviado) Ejecutar(() => { }, "Envío registrado; la mercancía ya salió de tu inventario.");
@@ -323,16 +320,16 @@ namespace AllaLia.UI.Transfers
             d.ToBranchId == sucursalId && (d.Status == "en_transito" || d.Status == "recibido_parcial");
 
         /// <summary>Un traspaso que llegó a esta sucursal y del que ya se recibió algo.</summary>
-        public static bool Devolvible(TransferDocument d, string sucursalId) =>
+        private static bool Devolvible(TransferDocument d, string sucursalId) =>
             d.ToBranchId == sucursalId && (d.Lines ?? new List<TransferLine>()).Any(l => l.ReceivedQuantity > 0);
 
-        public static string Movimiento(TransferDocument d, string sucursalId)
+        private static string Movimiento(TransferDocument d, string sucursalId)
         {
             bool devolucion = !string.IsNullOrEmpty(d.ReturnOfTransferId);
             return d.FromBranchId == sucursalId ? (devolucion ? "Devolución enviada" : "Envío") : (devolucion ? "Devolución recibida" : "Recepción");
         }
 
-        public static string EstadoTexto(string status)
+        private static string EstadoTexto(string status)
         {
             switch (status)
             {
