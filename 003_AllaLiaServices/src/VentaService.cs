@@ -124,7 +124,7 @@ namespace AllaLia.Services
         public void ImprimirTicket(TicketData t)
         {
             string impresora = _config.TicketImpresora;
-            if (string.IsNullOrWhiteSpace(impresora)) throw new InvalidOperationException("Configure la impresora en Configuración.");
+            if (string.IsNullOrWhiteSpace(impresora)) throw new InvalidOperationException("No hay una impresora de tickets configurada.");
             _printer.Imprimir(t, impresora);
         }
 

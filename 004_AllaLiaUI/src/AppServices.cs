@@ -213,8 +213,8 @@ namespace AllaLia.UI
                 });
             stockAgent = new CancellationTokenSource();
             var token = stockAgent.Token;
-            // The agent starts only if the device is primary at this moment.
-            if (Nube.IsPrimary) System.Threading.Tasks.Task.Run(() => StockSucursales.RunAgent(token));
+            // The agent always runs; it publishes only while the callback gives a connection.
+            System.Threading.Tasks.Task.Run(() => StockSucursales.RunAgent(token));
             if (!Config.GetBool("recepcion.red.activa", false)) return;
             // A server start failure is recorded for the UI instead of stopping startup.
             try { ServidorRecepcion = new UI.RecepcionRed.ServidorRecepcion(this); }
@@ -281,15 +281,14 @@ namespace AllaLia.UI
         public AllaLia.Services.TransferService Traspasos { get; private set; }
         private void IniciarTraspasos()
         {
-            // Nube.IsPrimary is read once here as a value. The connection callback is evaluated on
-            // each use.
+            // Whether the device is primary and the connection are both asked again at each tick.
             Traspasos = new AllaLia.Services.TransferService(Factory,
                 new AllaLia.Services.TransferClient(null, "https://servicios-pos.example/lavado-local-traspasos/api/v1/"),
                 () => { var n = Nube.State(); return n?.Branch == null ? null : new AllaLia.Services.TransferConnection
                     { DeviceToken = n.DeviceToken, Context = new Kodomo.Access.Transfers.TransferContext
                     { AccountId = n.AccountId, BusinessId = n.Branch.BusinessId, BusinessName = n.Branch.Business,
                       BranchId = n.Branch.Id, BranchName = n.Branch.Name, DatabaseId = n.Branch.DatabaseId,
-                      DeviceId = n.DeviceId, Generation = n.Branch.Generation } }; }, Nube.IsPrimary, Session);
+                      DeviceId = n.DeviceId, Generation = n.Branch.Generation } }; }, () => Nube.IsPrimary, Session);
             CuentaCompartida.ConfigureTransfers((owner, authority) => Traspasos.HabilitarDesdeCuentaAsync(owner, authority));
             // Uses the same 30-second timer as the mail and cloud ticks.
             onlineTimer.Tick += delegate { System.Threading.Tasks.Task.Run(() => Traspasos.TickAsync()); };

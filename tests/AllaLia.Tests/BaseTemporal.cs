@@ -15,7 +15,7 @@ namespace AllaLia.Tests
     public sealed class BaseTemporal : IDisposable
     {
         public string Carpeta { get; }
-        public AppServices S { get; private set; }
+        public AppServices S { get; }
         public IDbConnectionFactory Factory => S.Factory;
 
         public BaseTemporal()
@@ -31,15 +31,6 @@ namespace AllaLia.Tests
             new FirstRunService(Factory).Completar("Ana", "ana", "secreta1", "Lavado Sol", "", "", (EmailReportSetupDraft)null, false, "1357");
             LoginForm.IniciarSesion(S, S.Auth.Login("ana", "secreta1"));
             return this;
-        }
-
-        /// <summary>El programa otra vez sobre la misma carpeta, como al reiniciarlo, y "ana" entra de nuevo.</summary>
-        public void Reiniciar()
-        {
-            S.CerrarFuncionesRecepcion();
-            Environment.SetEnvironmentVariable("ALLALIA_DATA_DIR", Carpeta);
-            S = AppServices.Crear();
-            LoginForm.IniciarSesion(S, S.Auth.Login("ana", "secreta1"));
         }
 
         /// <summary>La caja del usuario en sesión, abierta con 500 de fondo.</summary>

@@ -162,15 +162,15 @@ namespace AllaLia.Tests
         public async Task Existencias_PublicadasPorUnaSucursal_SeEncuentranDesdeOtra()
         {
             BaseTemporal a = Caja(), b = Caja();
-            await Vincular(a, "new-business", "Centro");
-            await Vincular(b, "new-branch", "Norte", a);
-            Producto(a, "CERA", 7);
-            // Como al iniciar el programa: la principal publica sus existencias y la otra consulta.
+            // Como al iniciar el programa, antes de vincular; la principal publica al quedar vinculada.
             a.S.IniciarFuncionesRecepcion();
             b.S.IniciarFuncionesRecepcion();
+            Producto(a, "CERA", 7);
+            await Vincular(a, "new-business", "Centro");
+            await Vincular(b, "new-branch", "Norte", a);
 
             StockSearchReply r = null;
-            for (int i = 0; i < 100 && !(r?.Rows?.Count > 0); i++) { await Task.Delay(100); r = await b.S.BuscarStockSucursales(new StockQuery { Text = "cera" }, CancellationToken.None); }
+            for (int i = 0; i < 200 && !(r?.Rows?.Count > 0); i++) { await Task.Delay(100); r = await b.S.BuscarStockSucursales(new StockQuery { Text = "cera" }, CancellationToken.None); }
             var fila = Assert.Single(r.Rows);
             Assert.Equal("Centro", fila.BranchName);
             Assert.Equal("CERA", fila.Code);
@@ -183,8 +183,6 @@ namespace AllaLia.Tests
             BaseTemporal a = Caja(), b = Caja();
             await Vincular(a, "new-business", "Centro", traspasos: true);
             await Vincular(b, "new-branch", "Norte", a, traspasos: true);
-            // TransferService lee IsPrimary una vez, al iniciar el programa.
-            a.Reiniciar(); b.Reiniciar();
             TransferWorkspaceAdapter centro = new TransferWorkspaceAdapter(a.S), norte = new TransferWorkspaceAdapter(b.S);
             int enA = Producto(a, "CERA", 10), enB = Producto(b, "CERA", 0);
             string aNorte = norte.Estado().BranchId;

@@ -153,6 +153,45 @@ namespace AllaLia.Tests
         }
 
         [Fact]
+        public void Compra_DeDosProductos_SubeSusExistenciasYActualizaElCosto_SinPartidasSeRechaza()
+        {
+            using (var db = new BaseTemporal().Entrar())
+            {
+                var s = db.S;
+                int proveedor = s.Proveedores.Crear(new Proveedor { Nombre = " Químicos del Norte " });
+                int cera = s.Productos.Crear(new Producto { Nombre = "Cera", Costo = 40m, Existencia = 2m });
+                int shampoo = s.Productos.Crear(new Producto { Nombre = "Shampoo", Costo = 20m, Existencia = 0m });
+
+                // Como NuevaCompraForm, con "Actualizar costo" marcado.
+                var compra = s.Compras.Registrar(new Compra { ProveedorId = proveedor, UsuarioId = 1, Detalles = new List<DetalleCompra> {
+                    new DetalleCompra { ProductoId = cera, Cantidad = 3m, CostoUnitario = 45m },
+                    new DetalleCompra { ProductoId = shampoo, Cantidad = 10m, CostoUnitario = 18m } } }, true);
+                Assert.Equal(315m, compra.Total);
+                Assert.Equal(new[] { 5m, 45m, 10m, 18m }, new[] { s.Productos.ObtenerPorId(cera).Existencia, s.Productos.ObtenerPorId(cera).Costo,
+                    s.Productos.ObtenerPorId(shampoo).Existencia, s.Productos.ObtenerPorId(shampoo).Costo });
+                Assert.Equal("Químicos del Norte", Assert.Single(s.Compras.Listar(DateTime.Today, DateTime.Today, proveedor)).ProveedorNombre);
+
+                Assert.Throws<ArgumentException>(() => s.Compras.Registrar(new Compra { ProveedorId = proveedor, UsuarioId = 1 }, true));
+                Assert.Equal(1, db.Escalar<int>("SELECT COUNT(*) FROM compras"));
+            }
+        }
+
+        [Fact]
+        public void Vehiculo_ConPlacaYaRegistradaEscritaDeOtraForma_SeRechaza_YSeEncuentraPorElNombreDeSuCliente()
+        {
+            using (var db = new BaseTemporal().Entrar())
+            {
+                var s = db.S;
+                int cliente = s.Clientes.Crear(new Cliente { Nombre = "Rosa Martínez", Telefono = "5551234" });
+                int id = s.Vehiculos.Crear(new Vehiculo { Placa = "abc 123", Marca = "Nissan", Tipo = "auto", ClienteId = cliente });
+
+                Assert.Throws<ArgumentException>(() => s.Vehiculos.Crear(new Vehiculo { Placa = "ABC123", Tipo = "suv_pickup" }));
+                var hallado = Assert.Single(s.Vehiculos.Listar("martínez"));
+                Assert.Equal(new object[] { id, "ABC123", "Rosa Martínez" }, new object[] { hallado.Id, hallado.Placa, hallado.ClienteNombre });
+            }
+        }
+
+        [Fact]
         public void Cancelacion_DevuelveEfectivoNetoYTarjeta_ReintegraExistencia_YNoSeRepite()
         {
             using (var db = new BaseTemporal().Entrar().ConCaja())

@@ -59,14 +59,16 @@ namespace AllaLia.Services
         /// <summary>
         /// Publishes this branch's active products at once and then every 5 minutes, while the
         /// connection says this device is primary, until cancelled. A failed round waits for the next.
+        /// Without a connection it looks again every 5 seconds, so a branch linked meanwhile publishes within seconds.
         /// </summary>
         public async Task RunAgent(CancellationToken cancellation)
         {
             while (true)
             {
+                BranchStockConnection c = null;
                 try
                 {
-                    var c = _conexion();
+                    c = _conexion();
                     if (c != null)
                         await _client.Publicar(c, new StockSearchReply
                         {
@@ -75,7 +77,7 @@ namespace AllaLia.Services
                         }, cancellation).ConfigureAwait(false);
                 }
                 catch (Exception) { if (cancellation.IsCancellationRequested) return; }
-                try { await Task.Delay(TimeSpan.FromMinutes(5), cancellation).ConfigureAwait(false); }
+                try { await Task.Delay(c == null ? TimeSpan.FromSeconds(5) : TimeSpan.FromMinutes(5), cancellation).ConfigureAwait(false); }
                 catch (OperationCanceledException) { return; }
             }
         }

@@ -51,11 +51,11 @@ namespace AllaLia.Services
         private readonly TransferRepository _repo;
         private readonly TransferClient _client;
         private readonly Func<TransferConnection> _conexion;
-        private readonly bool _principal;
+        private readonly Func<bool> _principal;
         private readonly AppSession _session;
         private int _enCurso;
 
-        public TransferService(IDbConnectionFactory factory, TransferClient client, Func<TransferConnection> conexion, bool isPrimary, AppSession session)
+        public TransferService(IDbConnectionFactory factory, TransferClient client, Func<TransferConnection> conexion, Func<bool> isPrimary, AppSession session)
         {
             _repo = new TransferRepository(factory); _client = client; _conexion = conexion; _principal = isPrimary; _session = session;
         }
@@ -77,7 +77,7 @@ namespace AllaLia.Services
         /// </summary>
         public async Task TickAsync()
         {
-            if (!_principal || Interlocked.Exchange(ref _enCurso, 1) == 1) return;
+            if (!_principal() || Interlocked.Exchange(ref _enCurso, 1) == 1) return;
             try
             {
                 var c = _conexion();

@@ -70,7 +70,8 @@ namespace AllaLia.UI.Forms
             _gridLista.Columns.Add(Col("Atendio", "Atendió", 220, true));
             _gridLista.Columns.Add(Col("Fecha", "Fecha", 200));
             _gridLista.Columns.Add(Col("Estado", "Estado", 130));
-            _gridLista.SelectionChanged += (a, b) => CargarDetalle();
+            // Mono raises SelectionChanged while the form is disposed; the detail grid is gone by then.
+            _gridLista.SelectionChanged += (a, b) => { if (!Disposing && !IsDisposed) CargarDetalle(); };
 
             // ======== Detalle del ticket ========
             Label lblDet = new Label { Dock = DockStyle.Top, Height = 26, Text = "  Detalle del Ticket", Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = UiTheme.Primario };

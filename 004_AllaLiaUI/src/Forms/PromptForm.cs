@@ -15,8 +15,8 @@ namespace AllaLia.UI.Forms
             StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
             BackColor = UiTheme.Panel; Font = UiTheme.FuenteBase;
-            // The message may carry several lines; its wrapped height sets where the box goes.
-            var lbl = new Label { Text = mensaje, Left = 20, Top = 18, Width = 380 };
+            // The message may carry several lines; its wrapped height in the form's font sets where the box goes.
+            var lbl = new Label { Text = mensaje, Left = 20, Top = 18, Width = 380, Font = Font };
             lbl.Height = lbl.GetPreferredSize(new Size(380, 0)).Height;
             _txt = new TextBox { Left = 20, Top = lbl.Bottom + 10, Width = 380, Font = UiTheme.FuenteGrande, Text = valorInicial ?? "", UseSystemPasswordChar = oculto };
             var ok = new Button { Text = "Aceptar", DialogResult = DialogResult.OK, Left = 150, Top = _txt.Bottom + 20, Width = 120 };

@@ -68,7 +68,8 @@ namespace AllaLia.UI.Forms
             // Written into the restored data, so it records that the restore happened.
             Auditar("respaldo.restaurar", f.Name);
             MessageBox.Show("Respaldo restaurado. AllaLia se cerrará; vuelva a abrirlo para trabajar con los datos restaurados.", "AllaLia");
-            Application.Exit();
+            // Ends the process: under Mono, Application.Exit from this dialog leaves the main window's loop running.
+            Environment.Exit(0);
         }
 
         private void Restablecer()

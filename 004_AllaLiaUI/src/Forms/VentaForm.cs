@@ -52,7 +52,8 @@ namespace AllaLia.UI.Forms
                 Boton("Quitar", UiTheme.Peligro, Quitar, 110), Boton("Mayoreo", UiTheme.Acento, Mayoreo, 120),
                 Boton("Producto común", UiTheme.Primario, ProductoComun, 160), Boton("Descuento", UiTheme.TextoSuave, Descuento, 130) });
 
-            var pie = new Panel { Dock = DockStyle.Bottom, Height = 110, BackColor = Color.White };
+            // Width of the form, so the controls anchored to its right edge stay inside when it docks.
+            var pie = new Panel { Dock = DockStyle.Bottom, Height = 110, Width = ClientSize.Width, BackColor = Color.White };
             _lblDetalle = new Label { Left = 16, Top = 10, Width = 300, Height = 90, ForeColor = UiTheme.Texto };
             _lblTotal = new Label { Left = 330, Top = 10, Width = 300, Height = 90, Font = UiTheme.FuenteTotal, ForeColor = UiTheme.ExitoOscuro, TextAlign = ContentAlignment.MiddleCenter, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             var cobrar = Boton("$ COBRAR (F12)", UiTheme.Exito, Cobrar, 270, 650, 20); cobrar.Height = 70; cobrar.Anchor = AnchorStyles.Top | AnchorStyles.Right;
