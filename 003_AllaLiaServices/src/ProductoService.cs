@@ -157,7 +157,7 @@ namespace AllaLia.Services
         /// </summary>
         private static void Normalizar(Producto p)
         {
-            p.Nombre        = p.Nombre.Trim();
+            p.Nombre        = p.Nombre?.Trim();
             p.CodigoBarras  = string.IsNullOrWhiteSpace(p.CodigoBarras) ? null : p.CodigoBarras.Trim();
             p.Clave         = string.IsNullOrWhiteSpace(p.Clave) ? null : p.Clave.Trim();
             if (string.IsNullOrEmpty(p.Unidad)) p.Unidad = "pieza";

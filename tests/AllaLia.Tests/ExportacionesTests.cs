@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using AllaLia.Core.Dtos;
 using AllaLia.Core.Enums;
+using AllaLia.UI.Forms;
 using Xunit;
 
 namespace AllaLia.Tests
@@ -27,6 +30,13 @@ namespace AllaLia.Tests
                 Assert.True(p.EsVendible);
                 Assert.Equal(new[] { 45.5m, 12m }, new[] { p.PrecioVenta, p.Existencia });
                 Assert.Null(s.Productos.BuscarParaVenta("750222"));
+
+                // En la lista, la barra del enlace a la nube queda debajo de la cuadrícula, no encima de sus últimas filas.
+                using (var f = new ProductosForm(s))
+                {
+                    f.PerformLayout();
+                    Assert.True(f.Controls.OfType<DataGridView>().Single().Bottom <= f.Controls["InventarioInformesNube"].Top);
+                }
             }
         }
 

@@ -417,6 +417,7 @@ namespace AllaLia.UI.Forms
             var o = Sel();
             if (o == null) return;
             var detalle = _s.OrdenesLavado.ObtenerPorId(o.Id);
+            if (detalle == null) { MessageBox.Show("La orden ya no existe.", "AllaLia"); return; }
             string servicios = string.Join("\n", detalle.Detalles.Select(d => "• " + d.ServicioNombre + "  " + UiTheme.Money(d.Precio)));
             MessageBox.Show(detalle.Folio + "\n\nVehículo: " + detalle.VehiculoPlaca + " " + detalle.VehiculoDescripcion +
                 "\nEstado: " + EstadosOrdenLavado.Nombre(detalle.Estado) + "\nResponsable: " + detalle.Empleado +

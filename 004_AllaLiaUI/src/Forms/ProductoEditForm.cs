@@ -277,8 +277,8 @@ namespace AllaLia.UI.Forms
             try
             {
                 byte[] bytes = System.IO.File.ReadAllBytes(path);
-                using (System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes))
-                    return Image.FromStream(ms);
+                // The memory stream stays open: the image reads from it for as long as it lives.
+                return Image.FromStream(new System.IO.MemoryStream(bytes));
             }
             catch { return null; }
         }

@@ -63,7 +63,6 @@ namespace AllaLia.UI.Forms
                 { MessageBox.Show(this, "El dueño puede consultar el estado desde Configuración → Cuenta y nube.", "Cuenta y nube"); return; }
                 using (var f = new AccountCloudForm(_s, null, "informes")) { f.ShowDialog(this); }
             };
-            Controls.Add(inventarioNube);
 
             _grid = new DataGridView { Dock = DockStyle.Fill };
             UiTheme.EstiloGrid(_grid);
@@ -94,6 +93,7 @@ namespace AllaLia.UI.Forms
             // The fill grid is added before the docked bars so the bars claim their edges first
             // and the grid takes the space left over.
             Controls.Add(_grid);
+            Controls.Add(inventarioNube);
             Controls.Add(bottom);
             Controls.Add(top);
 
@@ -174,8 +174,10 @@ namespace AllaLia.UI.Forms
             Producto p = Seleccionado();
             if (p == null) return;
             if (!PermisoHelper.Asegurar(_s, this, "productos.administrar", "Editar producto")) return;
+            // Reloads even on cancel: a failed save has already written the typed values into p.
             using (var f = new ProductoEditForm(_s, p))
-                if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+                f.ShowDialog(this);
+            Cargar();
         }
 
         private void Eliminar()

@@ -284,7 +284,8 @@ public class ReporteVentasForm : Form
             if (!string.IsNullOrEmpty(r.MejorDiaNombre) && d.Nombre == r.MejorDiaNombre && d.Total > 0)
             {
                 _gDias.Rows[idx].DefaultCellStyle.BackColor = Color.FromArgb(232, 245, 233);
-                _gDias.Rows[idx].DefaultCellStyle.Font = new Font(UiTheme.FuenteBase, FontStyle.Bold);
+                // The header's bold font is reused, so no font is made at each generation.
+                _gDias.Rows[idx].DefaultCellStyle.Font = _gDias.ColumnHeadersDefaultCellStyle.Font;
             }
         }
     }

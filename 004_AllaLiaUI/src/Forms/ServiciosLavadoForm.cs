@@ -73,7 +73,8 @@ namespace AllaLia.UI.Forms
         private void Editar()
         {
             var item = Sel(); if (item == null) return;
-            using (var f = new ServicioLavadoEditForm(_s, item)) if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+            // Reloads even on cancel: a failed save has already written the typed values into item.
+            using (var f = new ServicioLavadoEditForm(_s, item)) { f.ShowDialog(this); Cargar(); }
         }
 
         /// <summary>
@@ -168,8 +169,8 @@ namespace AllaLia.UI.Forms
                 // Saving always sets Activo, whatever its earlier value.
                 item.DuracionMinutos = d; item.Activo = true;
                 if (_item == null) _s.ServiciosLavado.Crear(item); else _s.ServiciosLavado.Actualizar(item);
-                // OK is set only after Crear or Actualizar returns without throwing, so the list
-                // reloads only on a successful save.
+                // OK is set only after Crear or Actualizar returns without throwing, so a new
+                // service reloads the list only on a successful save.
                 DialogResult = DialogResult.OK; Close();
             }
             catch (System.Exception ex) { MessageBox.Show(ex.Message, "AllaLia", MessageBoxButtons.OK, MessageBoxIcon.Warning); }

@@ -111,7 +111,7 @@ namespace AllaLia.UI.Forms
                     _s.Usuarios.Actualizar(_usuario);
                     _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "usuario.editar", "usuarios", _usuario.Id.ToString(), _usuario.NombreUsuario);
                 }
-                // OK tells the list form to reload its grid.
+                // OK tells the list form to reload its grid after a new user.
                 DialogResult = DialogResult.OK; Close();
             }
             catch (Exception ex)
@@ -209,8 +209,9 @@ namespace AllaLia.UI.Forms
         private void Editar()
         {
             Usuario u = Sel(); if (u == null) return;
+            // Reloads even on cancel: a failed save has already written the typed values into u.
             using (var f = new UsuarioEditForm(_s, u))
-                if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+            { f.ShowDialog(this); Cargar(); }
         }
 
         private void ToggleActivo()

@@ -60,7 +60,8 @@ namespace AllaLia.UI.Forms
             return (i < 0 || i >= _datos.Count) ? null : _datos[i];
         }
         private void Nuevo() { using (var f = new VehiculoEditForm(_s, null)) if (f.ShowDialog(this) == DialogResult.OK) Cargar(); }
-        private void Editar() { var v = Sel(); if (v == null) return; using (var f = new VehiculoEditForm(_s, v)) if (f.ShowDialog(this) == DialogResult.OK) Cargar(); }
+        // Reloads even on cancel: a failed save has already written the typed values into v.
+        private void Editar() { var v = Sel(); if (v == null) return; using (var f = new VehiculoEditForm(_s, v)) f.ShowDialog(this); Cargar(); }
         /// <summary>
         /// Eliminar is called only when the user answers Yes, and the grid then reloads.
         /// </summary>

@@ -395,8 +395,11 @@ namespace AllaLia.UI.RecepcionRed
                     ssl.ReadTimeout = ssl.WriteTimeout = 11000;
                     // TLS 1.2 only, with no client certificate and no revocation check.
                     ssl.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
-                    // Each connection carries exactly one request and one response.
-                    Wire.Write(ssl, Ejecutar(Wire.Read<Request>(ssl)));
+                    // Each connection carries exactly one request and one response. A response over
+                    // the limit is replaced by its error, so the client is told to narrow the search.
+                    var respuesta = Ejecutar(Wire.Read<Request>(ssl));
+                    try { Wire.Write(ssl, respuesta); }
+                    catch (System.IO.InvalidDataException x) { Wire.Write(ssl, new Response { Error = x.Message }); }
                 }
             }
             catch (System.IO.IOException) { }
