@@ -74,7 +74,8 @@ namespace AllaLia.UI.Forms
         {
             var item = Sel(); if (item == null) return;
             // Reloads even on cancel: a failed save has already written the typed values into item.
-            using (var f = new ServicioLavadoEditForm(_s, item)) { f.ShowDialog(this); Cargar(); }
+            using (var f = new ServicioLavadoEditForm(_s, item)) f.ShowDialog(this);
+            Cargar();
         }
 
         /// <summary>

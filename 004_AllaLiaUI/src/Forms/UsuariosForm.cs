@@ -211,7 +211,8 @@ namespace AllaLia.UI.Forms
             Usuario u = Sel(); if (u == null) return;
             // Reloads even on cancel: a failed save has already written the typed values into u.
             using (var f = new UsuarioEditForm(_s, u))
-            { f.ShowDialog(this); Cargar(); }
+                f.ShowDialog(this);
+            Cargar();
         }
 
         private void ToggleActivo()
