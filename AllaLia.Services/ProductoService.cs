@@ -238,11 +238,11 @@ namespace AllaLia.Services
             // saltar encabezado si no es numérico
             int inicio = 0;
             {
-                var f0 = PartirCsv(lineas[0], sep);
+                var primeraFila = PartirCsv(lineas[0], sep);
                 decimal tmp;
                 // The first line is treated as a header only when its price column doesn't parse
                 // as a number.
-                if (f0.Length >= 2 && !decimal.TryParse(Limpia(Columna(f0, 2)), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out tmp)) inicio = 1;
+                if (primeraFila.Length >= 2 && !decimal.TryParse(Limpia(Columna(primeraFila, 2)), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out tmp)) inicio = 1;
             }
 
             for (int i = inicio; i < lineas.Length; i++)
@@ -321,10 +321,10 @@ namespace AllaLia.Services
                         r.Creados++;
                     }
                 }
-                catch (Exception fex)
+                catch (Exception ex)
                 {
                     r.Errores++;
-                    Mensaje(r, "Fila " + (i + 1) + ": " + fex.Message);
+                    Mensaje(r, "Fila " + (i + 1) + ": " + ex.Message);
                 }
             }
             return r;

@@ -313,10 +313,10 @@ namespace AllaLia.Data.Repositories
         public List<ServicioLavado> Listar(bool soloActivos)
         {
             // The only choices are two fixed strings. The trailing space keeps ORDER BY separated.
-            string ws = soloActivos ? "WHERE activo = 1 " : "";
+            string where = soloActivos ? "WHERE activo = 1 " : "";
             using var c = Open();
             return c.Query<ServicioLavado>(
-                $"SELECT id, nombre, descripcion, precio_auto, precio_suv_pickup, precio_moto, duracion_minutos, activo FROM servicios_lavado {ws}ORDER BY nombre").AsList();
+                $"SELECT id, nombre, descripcion, precio_auto, precio_suv_pickup, precio_moto, duracion_minutos, activo FROM servicios_lavado {where}ORDER BY nombre").AsList();
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace AllaLia.Services
         readonly CloudBackupService nube;
         readonly Action<int, string> audit;
         readonly object gate = new object();
-        Func<string, string, Task> transfers;
+        Func<string, string, Task> enableTransfers;
         AccessGrant grant;
         long revision;
 
@@ -76,7 +76,7 @@ namespace AllaLia.Services
         }
 
         /// <summary>Cómo se activan los traspasos con el dueño y su autoridad.</summary>
-        public void ConfigureTransfers(Func<string, string, Task> enable) { transfers = enable; }
+        public void ConfigureTransfers(Func<string, string, Task> enable) { enableTransfers = enable; }
 
         public AccountServicesState State()
         {
@@ -125,7 +125,7 @@ namespace AllaLia.Services
             var g = Permiso();
             if (c.Transfers) c.Cloud = true;
             if (!c.Recovery && !c.Reports && !c.Cloud) throw new ArgumentException("Elige al menos un servicio.");
-            if (c.Transfers && transfers == null) throw new InvalidOperationException("Los traspasos no están disponibles en este equipo.");
+            if (c.Transfers && enableTransfers == null) throw new InvalidOperationException("Los traspasos no están disponibles en este equipo.");
             var activados = new List<string>();
             if (c.Recovery)
             {
@@ -146,7 +146,7 @@ namespace AllaLia.Services
             }
             if (c.Transfers)
             {
-                await transfers(g.OwnerId, g.Authority).ConfigureAwait(false);
+                await enableTransfers(g.OwnerId, g.Authority).ConfigureAwait(false);
                 Auditar("Traspasos entre sucursales activados"); activados.Add("traspasos entre sucursales");
             }
             // The first-run drafts are done: their Read gives null from now on.

@@ -144,7 +144,7 @@ namespace AllaLia.Services
         void Programar(EmailReportSettings s, DateTime now)
         {
             string ayer = Dia(now.Date.AddDays(-1)), semana = Dia(now.Date.AddDays(-7 - ((int)now.DayOfWeek + 6) % 7));
-            bool hora = now.Hour >= s.Hour;
+            bool esHora = now.Hour >= s.Hour;
             using (var cn = factory.CreateOpenConnection())
             using (var tx = cn.BeginTransaction())
             {
@@ -154,9 +154,9 @@ namespace AllaLia.Services
                 var cortes = cn.Query<int>("SELECT id FROM cortes_caja WHERE id > @LastCut ORDER BY id", s, tx).AsList();
                 if (s.Cuts) foreach (var id in cortes) Encolar("corte", id.ToString(CultureInfo.InvariantCulture));
                 if (cortes.Count > 0) s.LastCut = cortes.Last();
-                if (s.Daily && hora && string.CompareOrdinal(s.LastDay ?? "", ayer) < 0) { Encolar("diario", ayer); s.LastDay = ayer; }
-                if (s.Weekly && hora && string.CompareOrdinal(s.LastWeek ?? "", semana) < 0) { Encolar("semanal", semana); s.LastWeek = semana; }
-                if (s.Alerts && hora && cn.ExecuteScalar<int>("SELECT COUNT(*) FROM productos WHERE " + BajoMinimo, null, tx) > 0) Encolar("alertas", Dia(now));
+                if (s.Daily && esHora && string.CompareOrdinal(s.LastDay ?? "", ayer) < 0) { Encolar("diario", ayer); s.LastDay = ayer; }
+                if (s.Weekly && esHora && string.CompareOrdinal(s.LastWeek ?? "", semana) < 0) { Encolar("semanal", semana); s.LastWeek = semana; }
+                if (s.Alerts && esHora && cn.ExecuteScalar<int>("SELECT COUNT(*) FROM productos WHERE " + BajoMinimo, null, tx) > 0) Encolar("alertas", Dia(now));
                 cn.Execute("UPDATE email_report_settings SET last_cut = @LastCut, last_day = @LastDay, last_week = @LastWeek WHERE id = 1", s, tx);
                 tx.Commit();
             }

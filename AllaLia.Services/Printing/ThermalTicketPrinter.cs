@@ -124,23 +124,23 @@ namespace AllaLia.Printing
                 using (var ms = new MemoryStream(Convert.FromBase64String(png)))
                 using (var src = Image.FromStream(ms))
                 {
-                    double f = Math.Min(1.0, Math.Min((double)puntos / src.Width, puntos / 2.0 / src.Height));
-                    int lw = Math.Max(1, (int)(src.Width * f)), alto = Math.Max(1, (int)(src.Height * f));
+                    double escala = Math.Min(1.0, Math.Min((double)puntos / src.Width, puntos / 2.0 / src.Height));
+                    int ancho = Math.Max(1, (int)(src.Width * escala)), alto = Math.Max(1, (int)(src.Height * escala));
                     using (var bmp = new Bitmap(puntos, alto))
                     {
                         using (var g = Graphics.FromImage(bmp))
                         {
                             g.Clear(Color.White);
-                            g.DrawImage(src, (puntos - lw) / 2, 0, lw, alto);
+                            g.DrawImage(src, (puntos - ancho) / 2, 0, ancho, alto);
                         }
-                        int bw = puntos / 8;
-                        var datos = new byte[8 + bw * alto];
-                        new byte[] { 0x1D, 0x76, 0x30, 0, (byte)bw, (byte)(bw >> 8), (byte)alto, (byte)(alto >> 8) }.CopyTo(datos, 0);
+                        int bytesFila = puntos / 8;
+                        var datos = new byte[8 + bytesFila * alto];
+                        new byte[] { 0x1D, 0x76, 0x30, 0, (byte)bytesFila, (byte)(bytesFila >> 8), (byte)alto, (byte)(alto >> 8) }.CopyTo(datos, 0);
                         for (int y = 0; y < alto; y++)
                             for (int x = 0; x < puntos; x++)
                             {
                                 Color c = bmp.GetPixel(x, y);
-                                if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) datos[8 + y * bw + x / 8] |= (byte)(0x80 >> (x % 8));
+                                if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) datos[8 + y * bytesFila + x / 8] |= (byte)(0x80 >> (x % 8));
                             }
                         return datos;
                     }

@@ -66,9 +66,9 @@ namespace AllaLia.UI.Forms
                         if (dialogo.CompraConfirmada) Cargar();
                     }
                 }
-                catch (InvalidOperationException mensaje)
+                catch (InvalidOperationException error)
                 {
-                    MessageBox.Show(this, mensaje.Message, "Recepción compartida",
+                    MessageBox.Show(this, error.Message, "Recepción compartida",
                         MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
             };
@@ -194,7 +194,7 @@ namespace AllaLia.UI.Forms
         private readonly Label estado = TransferUi.Copy("", 10, false);
         private readonly FlowLayoutPanel principal = TransferUi.Row();
         private readonly FlowLayoutPanel caja = TransferUi.Row();
-        private readonly TextBox codigo = new TextBox
+        private readonly TextBox textoVinculo = new TextBox
         {
             Width = 375,
             MaxLength = 2000,
@@ -257,7 +257,7 @@ namespace AllaLia.UI.Forms
             inicio.Controls.Add(entrar);
             caja.Controls.AddRange(new Control[]
             {
-                TransferUi.Copy("Vínculo de la caja principal", 10, false), codigo,
+                TransferUi.Copy("Vínculo de la caja principal", 10, false), textoVinculo,
             });
             vincular = TransferUi.Action("Vincular caja", "VincularRecepcionRemota",
                 () => Ejecutar(Vincular), 135);
@@ -390,7 +390,7 @@ namespace AllaLia.UI.Forms
                 // The pasted link must be Base64 of a serialized VinculoRecepcion. Any decode or
                 // deserialize failure becomes an ArgumentException, so Ejecutar shows this message
                 // instead of the generic network one.
-                nuevo = Wire.Decode<VinculoRecepcion>(Convert.FromBase64String(codigo.Text.Trim()));
+                nuevo = Wire.Decode<VinculoRecepcion>(Convert.FromBase64String(textoVinculo.Text.Trim()));
             }
             catch (Exception)
             {
@@ -428,7 +428,7 @@ namespace AllaLia.UI.Forms
             // link and file stay unchanged.
             EstadoRecepcion.Save("conexion.json", nuevo);
             vinculo = nuevo;
-            codigo.Clear();
+            textoVinculo.Clear();
             estado.Text = "Caja vinculada a " + vinculo.Sucursal + ".";
         }
 

@@ -139,8 +139,8 @@ namespace AllaLia.UI.Forms
             _ancho.SelectedIndex = c.TicketAncho == 58 ? 0 : 1;
             // A saved printer that is no longer installed gives IndexOf -1 and falls back to
             // "(ninguna)". Saving after that stores an empty printer.
-            int ip = string.IsNullOrWhiteSpace(c.TicketImpresora) ? 0 : _impresora.Items.IndexOf(c.TicketImpresora);
-            _impresora.SelectedIndex = ip < 0 ? 0 : ip;
+            int indice = string.IsNullOrWhiteSpace(c.TicketImpresora) ? 0 : _impresora.Items.IndexOf(c.TicketImpresora);
+            _impresora.SelectedIndex = indice < 0 ? 0 : indice;
             _cajon.Checked = c.AbrirCajon;
             _moneda.Text = c.MonedaSimbolo;
             _impuesto.Checked = c.ImpuestoActivo;
@@ -202,37 +202,37 @@ namespace AllaLia.UI.Forms
         /// <summary>
         /// Adds a section title and advances y by 40 px in total.
         /// </summary>
-        private static void Seccion(Panel p, string t, ref int y)
+        private static void Seccion(Panel p, string titulo, ref int y)
         {
             y += 6;
-            p.Controls.Add(new Label { Text = t, Left = 20, Top = y, Width = 520, Font = UiTheme.FuenteGrande, ForeColor = UiTheme.Primario });
+            p.Controls.Add(new Label { Text = titulo, Left = 20, Top = y, Width = 520, Font = UiTheme.FuenteGrande, ForeColor = UiTheme.Primario });
             y += 34;
         }
         /// <summary>
         /// Adds a label and a text box and advances y by 73 px. The other layout helpers follow the
         /// same pattern.
         /// </summary>
-        private static TextBox Campo(Panel p, string e, ref int y)
+        private static TextBox Campo(Panel p, string etiqueta, ref int y)
         {
-            p.Controls.Add(new Label { Text = e, Left = 20, Top = y, Width = 520 });
+            p.Controls.Add(new Label { Text = etiqueta, Left = 20, Top = y, Width = 520 });
             y += 23;
             TextBox txt = new TextBox { Left = 20, Top = y, Width = 520 };
             p.Controls.Add(txt);
             y += 50;
             return txt;
         }
-        private static ComboBox Combo(Panel p, string e, ref int y)
+        private static ComboBox Combo(Panel p, string etiqueta, ref int y)
         {
-            p.Controls.Add(new Label { Text = e, Left = 20, Top = y, Width = 520 });
+            p.Controls.Add(new Label { Text = etiqueta, Left = 20, Top = y, Width = 520 });
             y += 23;
             ComboBox cb = new ComboBox { Left = 20, Top = y, Width = 520, DropDownStyle = ComboBoxStyle.DropDownList };
             p.Controls.Add(cb);
             y += 50;
             return cb;
         }
-        private static CheckBox Check(Panel p, string e, ref int y)
+        private static CheckBox Check(Panel p, string etiqueta, ref int y)
         {
-            CheckBox cb = new CheckBox { Text = e, Left = 20, Top = y, Width = 520, Height = 28 };
+            CheckBox cb = new CheckBox { Text = etiqueta, Left = 20, Top = y, Width = 520, Height = 28 };
             p.Controls.Add(cb);
             y += 36;
             return cb;

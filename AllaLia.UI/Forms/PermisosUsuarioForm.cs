@@ -16,7 +16,7 @@ namespace AllaLia.UI.Forms
         private readonly Usuario _u;
         private readonly DataGridView _grid;
         private readonly List<Permiso> _datos;
-        private readonly HashSet<string> _rol;
+        private readonly HashSet<string> _permisosRol;
 
         public PermisosUsuarioForm(AppServices s, Usuario u)
         {
@@ -36,7 +36,7 @@ namespace AllaLia.UI.Forms
             p.Controls.Add(Boton("Cerrar", UiTheme.TextoSuave, Close));
             Controls.Add(_grid); Controls.Add(p); Controls.Add(nota); Controls.Add(header);
             _datos = _s.Usuarios.ListarPermisos();
-            _rol = _s.Usuarios.ObtenerPermisosDeRol(u.RolId);
+            _permisosRol = _s.Usuarios.ObtenerPermisosDeRol(u.RolId);
             Cargar();
         }
 
@@ -47,7 +47,7 @@ namespace AllaLia.UI.Forms
             _grid.Rows.Clear();
             foreach (var x in _datos)
             {
-                bool porRol = _rol.Contains(x.Clave), ajuste;
+                bool porRol = _permisosRol.Contains(x.Clave), ajuste;
                 bool tieneAjuste = ajustes.TryGetValue(x.Id, out ajuste);
                 _grid.Rows.Add(x.Clave, x.Descripcion, porRol ? "Sí" : "No", tieneAjuste ? (ajuste ? "Concedido" : "Negado") : "Hereda", (tieneAjuste ? ajuste : porRol) ? "Sí" : "No");
             }

@@ -162,14 +162,14 @@ namespace AllaLia.UI.Forms
             // Half-width fields go in two columns: 0 means left (x 24), anything else right (x
             // 236).
             int x = columnaX == 0 ? 24 : 236;
-            Label l2 = new Label { Text = etiqueta, Left = x, Top = y, Width = 200 };
-            TextBox t2 = new TextBox { Left = x, Top = y + 22, Width = 190, Height = 28 };
-            Controls.Add(l2); Controls.Add(t2);
+            Label lblMedio = new Label { Text = etiqueta, Left = x, Top = y, Width = 200 };
+            TextBox txtMedio = new TextBox { Left = x, Top = y + 22, Width = 190, Height = 28 };
+            Controls.Add(lblMedio); Controls.Add(txtMedio);
             // Only the right column advances y, by 58 (22 label + 28 box + 8 gap), so each
             // left/right pair shares a row; a left field followed by another left field would
             // overlap it.
             if (columnaX != 0) y += 58;   // bloque de dos columnas, siguiente fila
-            return t2;
+            return txtMedio;
         }
 
         private void Cargar()

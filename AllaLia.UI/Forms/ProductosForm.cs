@@ -218,13 +218,13 @@ namespace AllaLia.UI.Forms
 
         private void Consumir()
         {
-            Producto inventario = Seleccionado();
-            if (inventario == null) return;
+            Producto insumo = Seleccionado();
+            if (insumo == null) return;
             if (!PermisoHelper.Asegurar(_s, this, "inventario.ajustar", "Registrar consumo de insumo")) return;
             // The quantity defaults to 1 and the available stock is shown next to it for
             // reference.
             decimal? cantidad = PromptForm.Numero(this, "Consumo de insumo",
-                "Insumo: " + inventario.Nombre + "\nDisponible: " + inventario.Existencia.ToString("0.###") + " " + inventario.Unidad + "\nCantidad consumida:", 1m);
+                "Insumo: " + insumo.Nombre + "\nDisponible: " + insumo.Existencia.ToString("0.###") + " " + insumo.Unidad + "\nCantidad consumida:", 1m);
             if (cantidad == null) return;
             // The reference is optional and may come back empty. It is appended to the audit
             // detail only when it is not blank.
@@ -233,11 +233,11 @@ namespace AllaLia.UI.Forms
             {
                 // The message uses the remaining stock returned by the service rather than one
                 // computed locally.
-                decimal restante = _s.Productos.RegistrarConsumoInsumo(inventario.Id, cantidad.Value, referencia,
+                decimal restante = _s.Productos.RegistrarConsumoInsumo(insumo.Id, cantidad.Value, referencia,
                     "Consumo operativo del lavado", _s.Session.UsuarioActual.Id);
-                _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "insumo.consumir", "productos", inventario.Id.ToString(),
-                    "Consumo " + cantidad.Value.ToString("0.###") + " " + inventario.Unidad + (string.IsNullOrWhiteSpace(referencia) ? "" : " - " + referencia));
-                MessageBox.Show("Consumo registrado. Existencia actual: " + restante.ToString("0.###") + " " + inventario.Unidad + ".",
+                _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "insumo.consumir", "productos", insumo.Id.ToString(),
+                    "Consumo " + cantidad.Value.ToString("0.###") + " " + insumo.Unidad + (string.IsNullOrWhiteSpace(referencia) ? "" : " - " + referencia));
+                MessageBox.Show("Consumo registrado. Existencia actual: " + restante.ToString("0.###") + " " + insumo.Unidad + ".",
                     "AllaLia", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Cargar();
             }

@@ -72,7 +72,7 @@ namespace AllaLia.UI.Forms
             if (item != null) { _nombre.Text = item.Nombre; _contacto.Text = item.Contacto; _telefono.Text = item.Telefono; _direccion.Text = item.Direccion; _notas.Text = item.Notas; }
         }
 
-        private TextBox Campo(string e, ref int y) { Controls.Add(new Label { Text = e, Left = 24, Top = y, Width = 372 }); y += 22; var t = new TextBox { Left = 24, Top = y, Width = 372 }; Controls.Add(t); y += 46; return t; }
+        private TextBox Campo(string etiqueta, ref int y) { Controls.Add(new Label { Text = etiqueta, Left = 24, Top = y, Width = 372 }); y += 22; var t = new TextBox { Left = 24, Top = y, Width = 372 }; Controls.Add(t); y += 46; return t; }
 
         private void Guardar()
         {

@@ -144,9 +144,9 @@ public class ReporteVentasForm : Form
             using Pen borde = new(Color.FromArgb(225, 225, 225));
             // Width - 1 and Height - 1 keep the right and bottom border lines inside the panel.
             e.Graphics.DrawRectangle(borde, 0, 0, card.Width - 1, card.Height - 1);
-            using SolidBrush francja = new(color);
+            using SolidBrush franja = new(color);
             // Accent stripe 5 px wide, full card height, in the card's color.
-            e.Graphics.FillRectangle(francja, 0, 0, 5, card.Height);
+            e.Graphics.FillRectangle(franja, 0, 0, 5, card.Height);
         };
         Label lblTitulo = new()
         {

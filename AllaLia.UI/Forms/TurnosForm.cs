@@ -84,31 +84,31 @@ namespace AllaLia.UI.Forms
                 int cerrados = 0; decimal ventas = 0, diferencia = 0;
 
                 // Turnos abiertos (en curso, sin importe de cierre todavía).
-                foreach (var su in _s.Caja.ListarAbiertas())
+                foreach (var sesion in _s.Caja.ListarAbiertas())
                 {
                     // A dash marks fields that don't exist until the session closes.
-                    int r = _grid.Rows.Add(su.UsuarioNombre, su.FechaApertura.ToString("dd/MM/yyyy HH:mm"), "—",
-                        UiTheme.Money(su.MontoInicial), "—", "—", "—", "—", "—", "ABIERTO");
+                    int r = _grid.Rows.Add(sesion.UsuarioNombre, sesion.FechaApertura.ToString("dd/MM/yyyy HH:mm"), "—",
+                        UiTheme.Money(sesion.MontoInicial), "—", "—", "—", "—", "—", "ABIERTO");
                     _grid.Rows[r].DefaultCellStyle.ForeColor = UiTheme.Primario;
                 }
 
-                foreach (var cor in _s.Caja.ListarCortes(_dtDesde.Value, _dtHasta.Value))
+                foreach (var corte in _s.Caja.ListarCortes(_dtDesde.Value, _dtHasta.Value))
                 {
                     // FechaApertura equal to DateTime.MinValue is treated as having no opening
                     // time.
-                    var r = _grid.Rows.Add(cor.UsuarioNombre,
-                        cor.FechaApertura == DateTime.MinValue ? "—" : cor.FechaApertura.ToString("dd/MM/yyyy HH:mm"),
-                        cor.Fecha.ToString("dd/MM/yyyy HH:mm"),
-                        UiTheme.Money(cor.MontoInicial), UiTheme.Money(cor.TotalVentas),
-                        UiTheme.Money(cor.TotalEfectivo), UiTheme.Money(cor.EfectivoEsperado),
-                        UiTheme.Money(cor.EfectivoReal), UiTheme.Money(cor.Diferencia), "Cerrado");
+                    var r = _grid.Rows.Add(corte.UsuarioNombre,
+                        corte.FechaApertura == DateTime.MinValue ? "—" : corte.FechaApertura.ToString("dd/MM/yyyy HH:mm"),
+                        corte.Fecha.ToString("dd/MM/yyyy HH:mm"),
+                        UiTheme.Money(corte.MontoInicial), UiTheme.Money(corte.TotalVentas),
+                        UiTheme.Money(corte.TotalEfectivo), UiTheme.Money(corte.EfectivoEsperado),
+                        UiTheme.Money(corte.EfectivoReal), UiTheme.Money(corte.Diferencia), "Cerrado");
                     // Only a non-zero difference is colored: negative in Peligro, positive in
                     // ExitoOscuro. For example, -50.00 shows in Peligro and 0.00 keeps the row
                     // color.
-                    if (cor.Diferencia != 0)
-                        _grid.Rows[r].Cells["Diferencia"].Style.ForeColor = cor.Diferencia < 0 ? UiTheme.Peligro : UiTheme.ExitoOscuro;
+                    if (corte.Diferencia != 0)
+                        _grid.Rows[r].Cells["Diferencia"].Style.ForeColor = corte.Diferencia < 0 ? UiTheme.Peligro : UiTheme.ExitoOscuro;
                     // Totals cover closed cuts only, matching the "Turnos cerrados" count.
-                    cerrados++; ventas += cor.TotalVentas; diferencia += cor.Diferencia;
+                    cerrados++; ventas += corte.TotalVentas; diferencia += corte.Diferencia;
                 }
 
                 _lblResumen.Text = "Turnos cerrados: " + cerrados + "    Ventas: " + UiTheme.Money(ventas)

@@ -101,7 +101,7 @@ namespace AllaLia.UI.Forms
             // and an edited one overrides both.
             _tipo.SelectedIndex = 0; _cliente.SelectedIndex = 0; if (item != null) Cargar(item);
         }
-        private TextBox Campo(string e, ref int y) { Controls.Add(new Label { Text = e, Left = 20, Top = y, Width = 475 }); y += 24; var t = new TextBox { Left = 20, Top = y, Width = 475 }; Controls.Add(t); y += 52; return t; }
+        private TextBox Campo(string etiqueta, ref int y) { Controls.Add(new Label { Text = etiqueta, Left = 20, Top = y, Width = 475 }); y += 24; var t = new TextBox { Left = 20, Top = y, Width = 475 }; Controls.Add(t); y += 52; return t; }
         /// <summary>
         /// Any Tipo other than "suv_pickup" or "moto" loads as Automóvil and is saved back as
         /// "auto". If the vehicle's ClienteId is not in the list, the selection stays on "(sin

@@ -307,7 +307,7 @@ namespace AllaLia.UI.RecepcionRed
         private sealed class Sesion
         {
             public string Equipo;
-            public int Usuario;
+            public int UsuarioId;
             public string Credencial;
             public DateTime Vence;
         }
@@ -501,7 +501,7 @@ namespace AllaLia.UI.RecepcionRed
             var token = Wire.RandomToken();
             // The stored password hash is compared on every request, so changing the password ends
             // this session. Sessions last 8 hours from login.
-            sesiones[token] = new Sesion { Equipo = r.Device, Usuario = u.Id, Credencial = u.PasswordHash, Vence = DateTime.UtcNow.AddHours(8) };
+            sesiones[token] = new Sesion { Equipo = r.Device, UsuarioId = u.Id, Credencial = u.PasswordHash, Vence = DateTime.UtcNow.AddHours(8) };
             // Stock is offered only when the user has the permission and branch stock is
             // configured.
             return new Response { Ok = true, UserId = u.Id, Token = token, Name = NombreSucursal(), CanUseReception = puedeRecibir, CanUseBranchStock = puedeStock && app.StockSucursales != null };
@@ -511,7 +511,7 @@ namespace AllaLia.UI.RecepcionRed
             if (cerrado) throw new InvalidOperationException("La caja principal cerró la conexión.");
             ValidarCaja(r);
             if (r.Session == null || !sesiones.TryGetValue(r.Session, out var s) || s.Equipo != r.Device || s.Vence < DateTime.UtcNow) throw new InvalidOperationException("Inicia sesión de nuevo en la caja vinculada.");
-            var u = app.Usuarios.ObtenerPorId(s.Usuario);
+            var u = app.Usuarios.ObtenerPorId(s.UsuarioId);
             // Active status, password hash and permission are re-read on each request, not cached
             // from login.
             if (u?.Activo != true || !Wire.EqualsSecret(s.Credencial, u.PasswordHash) || !app.Auth.ObtenerPermisos(u.Id).Contains(permiso))
