@@ -14,14 +14,14 @@ namespace AllaLia.Services
             // True while the usuarios table has no rows. Each read opens a new connection.
             get { using (var cn = _factory.CreateOpenConnection()) using (var q = cn.CreateCommand()) { q.CommandText = "SELECT COUNT(*) FROM usuarios"; return Convert.ToInt32(q.ExecuteScalar()) == 0; } }
         }
-        public void Completar(string nombre, string usuario, string password, string negocio, string direccion, string telefono) { Completar(nombre, usuario, password, negocio, direccion, telefono, (EmailReportSetupDraft)null, false, null); }
+        public void Completar(string nombre, string usuario, string password, string negocio, string direccion, string telefono) { Completar(nombre, usuario, password, negocio, direccion, telefono, null, false, null); }
 
         public void Completar(string nombre, string usuario, string password, string negocio, string direccion, string telefono, string pin)
         {
             // Only this overload makes a PIN mandatory. The others treat it as optional.
             if (string.IsNullOrWhiteSpace(pin)) throw new ArgumentException("Escribe un PIN para esta cuenta.");
             AuthService.ValidarPinNuevo(pin);
-            Completar(nombre, usuario, password, negocio, direccion, telefono, (EmailReportSetupDraft)null, false, pin);
+            Completar(nombre, usuario, password, negocio, direccion, telefono, null, false, pin);
         }
         public void Completar(string nombre, string usuario, string password, string negocio, string direccion, string telefono, EmailReportSetupDraft informes, bool configurarNube, string pin = null) { CompletarCore(nombre,usuario,password,negocio,direccion,telefono,informes,configurarNube,null,pin); }
 

@@ -239,10 +239,9 @@ namespace AllaLia.Services
             int inicio = 0;
             {
                 var primeraFila = PartirCsv(lineas[0], sep);
-                decimal tmp;
                 // The first line is treated as a header only when its price column doesn't parse
                 // as a number.
-                if (primeraFila.Length >= 2 && !decimal.TryParse(Limpia(Columna(primeraFila, 2)), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out tmp)) inicio = 1;
+                if (primeraFila.Length >= 2 && !decimal.TryParse(Limpia(Columna(primeraFila, 2)), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _)) inicio = 1;
             }
 
             for (int i = inicio; i < lineas.Length; i++)

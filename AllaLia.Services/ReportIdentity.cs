@@ -85,7 +85,7 @@ namespace AllaLia.Services
         public SignedRequest Sign<T>(string operation, T payload)
         {
             if (!Exists) throw new InvalidOperationException("Este equipo no es el emisor de informes.");
-            return ReportSigning.Sign(ClientId, operation, payload, (RSA)key);
+            return ReportSigning.Sign(ClientId, operation, payload, key);
         }
     }
 }

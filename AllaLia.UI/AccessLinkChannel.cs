@@ -36,10 +36,9 @@ namespace AllaLia.UI
                 else if (parts[0] == "codigo" && code == null) code = parts[1];
                 else return null;
             }
-            Guid guid;
             // The id must be 32 hex digits with no dashes. 43 characters is the unpadded base64url
             // length of 32 bytes.
-            if (!Guid.TryParseExact(id, "N", out guid) || code == null || code.Length != 43)
+            if (!Guid.TryParseExact(id, "N", out _) || code == null || code.Length != 43)
                 return null;
             foreach (char ch in code)
                 if ((ch < 'a' || ch > 'z') && (ch < 'A' || ch > 'Z') && (ch < '0' || ch > '9') && ch != '_' && ch != '-') return null;

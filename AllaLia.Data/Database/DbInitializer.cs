@@ -45,8 +45,7 @@ RespaldarSiHayActualizacion(factory);
 
                 // This script runs on every start, including over existing databases, so it must
                 // tolerate objects that already exist.
-                string sql = LeerSchema();
-                Ejecutar(conn, sql);
+                Ejecutar(conn, LeerSchema());
 
                 // Runs after the schema so the tables it alters exist. On a new file every step
                 // runs, and AgregarColumnaSiFalta turns columns the schema already created into

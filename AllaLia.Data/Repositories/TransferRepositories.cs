@@ -6,43 +6,39 @@ namespace AllaLia.Data.Repositories
 {
     public sealed class TransferLocalState
     {
-        /// <summary>
-        /// null! only silences nullable warnings. These strings stay null at runtime until they are
-        /// assigned.
-        /// </summary>
-        public string AccountId { get; set; } = null!;
-        public string BusinessId { get; set; } = null!;
-        public string BranchId { get; set; } = null!;
-        public string DatabaseId { get; set; } = null!;
-        public string DeviceId { get; set; } = null!;
+        public string AccountId { get; set; }
+        public string BusinessId { get; set; }
+        public string BranchId { get; set; }
+        public string DatabaseId { get; set; }
+        public string DeviceId { get; set; }
         public int Generation { get; set; }
-        public string Epoch { get; set; } = null!;
+        public string Epoch { get; set; }
         public bool Enabled { get; set; }
         public long LocalStockSequence { get; set; }
         public long ServerAckSequence { get; set; }
         public long SyncCursor { get; set; }
-        public string BlockedReason { get; set; } = null!;
+        public string BlockedReason { get; set; }
     }
 
     public sealed class TransferOutboxEntry
     {
-        public string OperationId { get; set; } = null!;
-        public string OperationType { get; set; } = null!;
-        public string DocumentId { get; set; } = null!;
-        public string ReceiptId { get; set; } = null!;
-        public string Payload { get; set; } = null!;
-        public string PayloadHash { get; set; } = null!;
-        public string RequestHash { get; set; } = null!;
+        public string OperationId { get; set; }
+        public string OperationType { get; set; }
+        public string DocumentId { get; set; }
+        public string ReceiptId { get; set; }
+        public string Payload { get; set; }
+        public string PayloadHash { get; set; }
+        public string RequestHash { get; set; }
         public long LocalSequence { get; set; }
     }
 
     public sealed class TransferLocalReceipt
     {
-        public string Id { get; set; } = null!;
-        public string DocumentId { get; set; } = null!;
-        public string Payload { get; set; } = null!;
-        public string PayloadHash { get; set; } = null!;
-        public string Phase { get; set; } = null!;
+        public string Id { get; set; }
+        public string DocumentId { get; set; }
+        public string Payload { get; set; }
+        public string PayloadHash { get; set; }
+        public string Phase { get; set; }
         public long? LocalSequence { get; set; }
         public int UserId { get; set; }
         /// <summary>

@@ -166,9 +166,8 @@ public class UsuarioRepository : RepositoryBase, IUsuarioRepository
 
         // Permission keys are looked up ignoring case, so the caller's casing of a key does not
         // matter.
-        var resultado = new HashSet<string>(
+        return new HashSet<string>(
             cn.Query<string>(sql, new { usuarioId }), StringComparer.OrdinalIgnoreCase);
-        return resultado;
     }
 
     #endregion

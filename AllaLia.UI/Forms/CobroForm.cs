@@ -47,11 +47,7 @@ namespace AllaLia.UI.Forms
             var rapidos = new FlowLayoutPanel { Left = 150, Top = 270, Width = 270, Height = 40 };
             AgregarRapido(rapidos, "Exacto", () => SetEfectivo(_total), 58);
             foreach (var a in new[] { 50m, 100m, 200m, 500m })
-            {
-                // Each quick button captures its own amount.
-                decimal v = a;
-                AgregarRapido(rapidos, "+" + a.ToString("0"), () => SumarEfectivo(v), 48);
-            }
+                AgregarRapido(rapidos, "+" + a.ToString("0"), () => SumarEfectivo(a), 48);
 
             _lblPagado = new Label { Left = 20, Top = 332, Width = 400, Height = 26, Font = UiTheme.FuenteGrande };
             _lblCambio = new Label { Left = 20, Top = 362, Width = 400, Height = 40, Font = new Font("Segoe UI", 18, FontStyle.Bold), ForeColor = UiTheme.Exito };

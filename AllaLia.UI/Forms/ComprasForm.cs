@@ -411,14 +411,13 @@ namespace AllaLia.UI.Forms
             // gets a new 32-character id.
             nuevo.Equipo = vinculo?.Pin == nuevo.Pin ? vinculo.Equipo : Guid.NewGuid().ToString("N");
             var cliente = new Client(nuevo);
-            var machine = Environment.MachineName;
             // Send runs off the UI thread. The await resumes on the UI thread, so the fields below
             // can be updated directly.
             var respuesta = await Task.Run(() => cliente.Send(new Request
             {
                 Action = "pair",
                 Code = nuevo.Codigo,
-                Name = machine,
+                Name = Environment.MachineName,
             }));
             nuevo.Token = respuesta.Token;
             nuevo.Sucursal = respuesta.Name;

@@ -173,10 +173,9 @@ namespace AllaLia.UI.Forms
             if (_ventaActual == null) return;
             foreach (DetalleVenta d in _ventaActual.Detalles)
             {
-                bool promo = false;
                 _gridDetalle.Rows.Add(
                     d.Cantidad.ToString("0.###"), d.Descripcion, UiTheme.Money(d.PrecioUnitario),
-                    promo ? "Sí" : "-", d.Descuento > 0 ? UiTheme.Money(d.Descuento) : "-", UiTheme.Money(d.Subtotal));
+                    "-", d.Descuento > 0 ? UiTheme.Money(d.Descuento) : "-", UiTheme.Money(d.Subtotal));
             }
             _lblImporte.Text = "Importe Pagado:  " + UiTheme.Money(_ventaActual.Total);
         }

@@ -130,16 +130,14 @@ namespace AllaLia.UI.Forms
             Nav("📊", "Reportes", () => AbrirConPermiso("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
             Nav("👤", "Usuarios", () => AbrirConPermiso("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));
             Nav("⚙", "Configuración", () => AbrirConPermiso("configuracion.editar", "Configuración", () => new ConfiguracionLavadoForm(_s)));
-            // The cast throws InvalidCastException when clicked if CuentaCompartida does not
-            // implement IAccountServicesFlow.
-            Nav("⌂", "Cuenta y sucursales", () => AbrirConPermiso("configuracion.editar", "Cuenta y sucursales", () => new AccountServicesForm(_s, (IAccountServicesFlow)_s.CuentaCompartida, false)));
+            Nav("⌂", "Cuenta y sucursales", () => AbrirConPermiso("configuracion.editar", "Cuenta y sucursales", () => new AccountServicesForm(_s, _s.CuentaCompartida, false)));
             Nav("⌂", "Mis sucursales", () => AbrirConPermiso("traspasos.ver", "Mis sucursales", () =>
                 new AllaLia.UI.Transfers.MisSucursalesForm(
                     new AllaLia.UI.Transfers.TransferWorkspaceAdapter(_s),
                     owner => {
                         // The nested account dialog is owned by the window that calls back and is
                         // disposed when it closes.
-                        using (var cuenta = new AccountServicesForm(_s, (IAccountServicesFlow)_s.CuentaCompartida, false))
+                        using (var cuenta = new AccountServicesForm(_s, _s.CuentaCompartida, false))
                         {
                             cuenta.ShowDialog(owner);
                         }

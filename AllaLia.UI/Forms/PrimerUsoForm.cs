@@ -56,7 +56,7 @@ namespace AllaLia.UI.Forms
                 // With nothing typed or ticked in the services part, Empezar is the same as Omitir.
                 conServicios &= _correo.Text.Trim().Length > 0 || new[] { _recuperacion, _nube, _cortes, _diario, _semanal, _alertas }.Any(c => c.Checked);
                 if (!conServicios)
-                    primerUso.Completar(_nombre.Text, _usuario.Text, _password.Text, _negocio.Text, _direccion.Text, _telefono.Text, (EmailReportSetupDraft)null, false, pin.Length > 0 ? pin : null);
+                    primerUso.Completar(_nombre.Text, _usuario.Text, _password.Text, _negocio.Text, _direccion.Text, _telefono.Text, null, false, pin.Length > 0 ? pin : null);
                 else
                 {
                     var servicios = new EmailServicesSetupDraft(_correo.Text, _sucursal.Text, _recuperacion.Checked, _nube.Checked, _cortes.Checked, _diario.Checked, _semanal.Checked, _alertas.Checked, 8);

@@ -237,7 +237,7 @@ namespace AllaLia.UI.Transfers
             {
                 TransferUi.Setup(f, "Enviar mercancía", 660, 480);
                 var destino = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 280, AccessibleName = "Sucursal que recibe" };
-                destino.Items.AddRange(destinos.Select(x => (object)x.BranchName).ToArray());
+                destino.Items.AddRange(destinos.Select(x => x.BranchName).ToArray());
                 destino.SelectedIndex = 0;
                 var codigo = new TextBox { Width = 260, MaxLength = 100, AccessibleName = "Código, clave o nombre del producto" };
                 var cantidad = new NumericUpDown { Width = 90, DecimalPlaces = 3, Minimum = 0.001m, Maximum = 1000000m, Value = 1, AccessibleName = "Cantidad" };

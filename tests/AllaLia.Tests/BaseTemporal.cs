@@ -28,7 +28,7 @@ namespace AllaLia.Tests
         /// <summary>Primer uso de "ana" (id 1, administradora, PIN 1357) como en PrimerUsoForm, y su sesión como en LoginForm.</summary>
         public BaseTemporal Entrar()
         {
-            new FirstRunService(Factory).Completar("Ana", "ana", "secreta1", "Lavado Sol", "", "", (EmailReportSetupDraft)null, false, "1357");
+            new FirstRunService(Factory).Completar("Ana", "ana", "secreta1", "Lavado Sol", "", "", null, false, "1357");
             LoginForm.IniciarSesion(S, S.Auth.Login("ana", "secreta1"));
             return this;
         }
