@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using AllaLia.UI.Controls;
 
 namespace AllaLia.UI.Forms
 {
@@ -21,7 +22,7 @@ namespace AllaLia.UI.Forms
             // scrolls instead of being cut off.
             var panel = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Padding = Padding.Empty };
             panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); scroll.Controls.Add(panel); form.Controls.Add(scroll);
-            Add(panel, new Label { Text = title, AutoSize = true, Font = new Font("Segoe UI", 20F, FontStyle.Bold), ForeColor = Color.FromArgb(25, 74, 42), Margin = new Padding(0, 0, 0, 12) });
+            Add(panel, new Label { Text = title, AutoSize = true, Font = new Font("Segoe UI", 20F, FontStyle.Bold), ForeColor = AccessStyle.Ink, Margin = new Padding(0, 0, 0, 12) });
             // Text wraps at 448 px, just inside the 460 px left by 30 px padding on each side of
             // the 520 px client width.
             Add(panel, new Label { Text = help, AutoSize = true, MaximumSize = new Size(448, 0), ForeColor = UiTheme.TextoSuave, Margin = new Padding(0, 0, 0, 18) });

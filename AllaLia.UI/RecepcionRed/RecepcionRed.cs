@@ -38,7 +38,7 @@ namespace AllaLia.UI.RecepcionRed
             {
                 // If the connection takes longer than 4 s, this throws instead of leaving the till
                 // waiting.
-                if (!socket.ConnectAsync(vinculo.Host, 47845).Wait(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
+                if (!socket.ConnectAsync(vinculo.Host, Wire.Port).Wait(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
                 // The certificate is accepted only when the hash of its raw bytes matches the
                 // stored pin. Chain and name errors are not consulted.
                 using (var red = new SslStream(socket.GetStream(), false, (sender, cert, chain, errors) => cert != null && Wire.EqualsSecret(vinculo.Pin, Wire.Hash(cert.GetRawCertData()))))
