@@ -1,5 +1,5 @@
 -- Traspasos entre sucursales (migración 7; corre una sola vez, dentro de su transacción).
--- Las columnas siguen TransferRepositories.cs en snake_case.
+-- Las columnas siguen TransferRows.cs en snake_case.
 
 -- TransferLocalState: una sola fila (id = 1).
 CREATE TABLE IF NOT EXISTS transfer_local_state (
